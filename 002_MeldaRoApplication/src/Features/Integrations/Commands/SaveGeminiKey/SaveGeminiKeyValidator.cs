@@ -1,0 +1,12 @@
+using FluentValidation;
+
+namespace MeldaRo.Application.Features.Integrations.Commands.SaveGeminiKey;
+
+public class SaveGeminiKeyValidator : AbstractValidator<SaveGeminiKeyCommand>
+{
+    public SaveGeminiKeyValidator()
+    {
+        // A null, empty or all-whitespace key fails here, the same rule as the connection test.
+        RuleFor(x => x.ApiKey).NotEmpty().WithMessage("ApiKey is required.");
+    }
+}

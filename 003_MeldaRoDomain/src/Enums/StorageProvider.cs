@@ -1,0 +1,9 @@
+namespace MeldaRo.Domain.Enums;
+
+/// <summary>
+/// Storage backends; Local is the only member.
+/// </summary>
+public enum StorageProvider
+{
+    Local
+}
