@@ -58,3 +58,12 @@ public class MappingApplicationResult
 /// Tells the caller whether undo and redo are currently possible.
 /// </summary>
 public sealed record PreviewHistoryStateDto(bool CanUndo, bool CanRedo);
+
+/// <summary>
+/// Whether a found placeholder already has a field of its code in the template.
+/// </summary>
+public enum NormalizeStatus
+{
+    AlreadyMapped,
+    NewPlaceholder
+}

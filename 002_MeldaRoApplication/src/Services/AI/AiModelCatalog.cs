@@ -29,9 +29,9 @@ public static class AiModelCatalog
         new("gpt-4o",                "GPT-4o",                AiProvider.OpenAI, "powerful", 2.50m, 10.00m),
 
         // Anthropic
-        new("claude-haiku-4-5-20251001", "Claude Haiku 4.5",  AiProvider.Anthropic, "budget", 0.80m, 4.00m),
-        new("claude-sonnet-4-6",         "Claude Sonnet 4.6", AiProvider.Anthropic, "balanced", 3.00m, 15.00m),
-        new("claude-opus-4-6",           "Claude Opus 4.6",   AiProvider.Anthropic, "powerful", 15.00m, 75.00m),
+        new("claude-haiku-4-5-20251001", "Claude Haiku 4.5",  AiProvider.Claude, "budget", 0.80m, 4.00m),
+        new("claude-sonnet-4-6",         "Claude Sonnet 4.6", AiProvider.Claude, "balanced", 3.00m, 15.00m),
+        new("claude-opus-4-6",           "Claude Opus 4.6",   AiProvider.Claude, "powerful", 15.00m, 75.00m),
     };
 
     /// <summary>
@@ -56,7 +56,7 @@ public static class AiModelCatalog
     {
         AiProvider.Gemini    => "gemini-2.5-flash-lite",
         AiProvider.OpenAI    => "gpt-4o-mini",
-        AiProvider.Anthropic => "claude-haiku-4-5-20251001",
+        AiProvider.Claude    => "claude-haiku-4-5-20251001",
         _ => "gemini-2.5-flash-lite"
     };
 }

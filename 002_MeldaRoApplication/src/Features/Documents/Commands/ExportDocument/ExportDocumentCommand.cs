@@ -41,7 +41,7 @@ public record ExportDocumentCommand(
     Guid DocumentId,
     Guid UserId,
     ExportScope Scope,
-    List<Guid> FileIds,
+    List<Guid>? FileIds,
     bool MergeIntoOne = false,
     ExportFormat Format = ExportFormat.Docx
 ) : IRequest<JobDto>;

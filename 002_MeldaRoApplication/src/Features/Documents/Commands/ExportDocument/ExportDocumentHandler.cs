@@ -113,10 +113,10 @@ public class ExportDocumentHandler(
         {
             UserId = request.UserId,
             JobType = JobType.Export,
-            Status = JobStatus.Running,
+            Status = JobStatus.Processing,
             ReferenceId = request.DocumentId,
         };
-        // The job is saved as Running before any file is written. This handler sets Success only
+        // The job is saved as Processing before any file is written. This handler sets Completed only
         // after all outputs are recorded.
         await unitOfWork.Jobs.CreateAsync(job, cancellationToken);
         await unitOfWork.SaveChangesAsync(cancellationToken);
@@ -156,7 +156,7 @@ public class ExportDocumentHandler(
                 // job still ends as Success, even with no output.
                 if (!File.Exists(templatePath)) continue;
                 await using var templateStream = new FileStream(templatePath, FileMode.Open, FileAccess.Read);
-                mergedParts.Add(mergeService.Merge(templateStream, fieldValues, filesStore: null));
+                mergedParts.Add(mergeService.Merge(templateStream, fieldValues));
             }
 
             // If no part could be rendered, no output is recorded.
@@ -197,7 +197,7 @@ public class ExportDocumentHandler(
                 if (!File.Exists(templatePath)) continue;
 
                 await using var templateStream = new FileStream(templatePath, FileMode.Open, FileAccess.Read);
-                var merged = mergeService.Merge(templateStream, fieldValues, filesStore: null);
+                var merged = mergeService.Merge(templateStream, fieldValues);
 
                 var shouldPdf = request.Format == ExportFormat.Pdf;
                 if (shouldPdf)
@@ -225,8 +225,8 @@ public class ExportDocumentHandler(
             }
         }
 
-        // Outputs and the Success status are committed in the same save.
-        job.Status = JobStatus.Success;
+        // Outputs and the Completed status are committed in the same save.
+        job.Status = JobStatus.Completed;
         await unitOfWork.Jobs.UpdateAsync(job, cancellationToken);
         await unitOfWork.SaveChangesAsync(cancellationToken);
 
@@ -240,8 +240,8 @@ public class ExportDocumentHandler(
     /// </summary>
     private static bool IsColumnlessRepeater(TemplateField field)
     {
-        // Only repeatable or Array fields can be columnless.
-        if (!field.IsRepeatable && field.FieldType != FieldType.Array) return false;
+        // Only repeatable or Repeater fields can be columnless.
+        if (!field.IsRepeatable && field.FieldType != FieldType.Repeater) return false;
         if (string.IsNullOrWhiteSpace(field.RepeaterColumnsJson)) return true;
         try
         {
@@ -333,15 +333,15 @@ public class ExportDocumentHandler(
         // ---- 1. Perpetual licence. ----
         if (user.PackageCode == "perpetual")
         {
-            // NotPerpetual and Unbacked fall through to the normal quota and charge steps.
+            // Inactive and Forgotten fall through to the normal quota and charge steps.
             switch (await perpetualLicense.ResolveStateAsync(user, cancellationToken))
             {
-                case PerpetualLicenseState.NotPerpetual:
-                case PerpetualLicenseState.Unbacked:
+                case PerpetualLicenseState.Inactive:
+                case PerpetualLicenseState.Forgotten:
                     break;
-                case PerpetualLicenseState.Active:
+                case PerpetualLicenseState.ActiveHardware:
                     return; // licence valid — exports charge nothing
-                case PerpetualLicenseState.HardwareChanged:
+                case PerpetualLicenseState.ActiveHardwareMismatch:
                     throw new BalanceTamperedException(
                         "Máy đã thay đổi phần cứng — xin key mới từ quản trị để tiếp tục sử dụng bản quyền vĩnh viễn.");
             }

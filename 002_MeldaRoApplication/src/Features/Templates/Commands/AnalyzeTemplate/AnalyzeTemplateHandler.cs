@@ -14,7 +14,7 @@ namespace MeldaRo.Application.Features.Templates.Commands.AnalyzeTemplate;
 
 /// <summary>
 /// Finds fields in a template's active .docx files by the requested mode, merges them into the
-/// existing fields by key (ignoring case), marks the template Analyzed and returns a Completed job.
+/// existing fields by key (ignoring case), marks the template Review and returns a Completed job.
 /// </summary>
 public class AnalyzeTemplateHandler : IRequestHandler<AnalyzeTemplateCommand, JobDto>
 {
@@ -95,7 +95,7 @@ public class AnalyzeTemplateHandler : IRequestHandler<AnalyzeTemplateCommand, Jo
                             TemplatePackageId = request.TemplateId,
                             FieldKey = c.FieldKey,
                             DefaultLabel = c.SuggestedLabel ?? c.FieldKey,
-                            FieldType = c.Kind == MarkerKind.Date ? FieldType.Date : FieldType.Text,
+                            FieldType = c.Kind == MarkerKind.DateVnComposite ? FieldType.Date : FieldType.Text,
                             IsCandidate = true,
                             MarkerKind = c.Kind,
                             CandidateRawText = c.RawText,
@@ -268,7 +268,7 @@ public class AnalyzeTemplateHandler : IRequestHandler<AnalyzeTemplateCommand, Jo
             // Every provider other than OpenAi and Claude uses the Gemini key.
             var encryptedKey = provider switch
             {
-                AiProvider.OpenAi => integration?.OpenAiApiKeyEnc,
+                AiProvider.OpenAI => integration?.OpenAiApiKeyEnc,
                 AiProvider.Claude => integration?.ClaudeApiKeyEnc,
                 _ => integration?.GeminiApiKeyEnc
             };
@@ -337,14 +337,14 @@ public class AnalyzeTemplateHandler : IRequestHandler<AnalyzeTemplateCommand, Jo
             }
         }
 
-        // The template is marked Analyzed even when no field was found.
-        template.Status = TemplateStatus.Analyzed;
+        // The template is marked Review even when no field was found.
+        template.Status = TemplateStatus.Review;
 
         var job = new Job
         {
             UserId = request.UserId,
-            JobType = JobType.AnalyzeTemplate,
-            Status = JobStatus.Queued,
+            JobType = JobType.Analyze,
+            Status = JobStatus.Pending,
             ReferenceId = request.TemplateId
         };
         await _unitOfWork.Jobs.CreateAsync(job, cancellationToken);

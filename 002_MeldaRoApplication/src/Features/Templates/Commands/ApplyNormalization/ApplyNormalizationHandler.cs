@@ -201,11 +201,11 @@ namespace MeldaRo.Application.Features.Templates.Commands.ApplyNormalization
         {
             return typeName?.ToLowerInvariant() switch
             {
-                "textarea" => FieldType.MultiLine,
+                "textarea" => FieldType.Textarea,
                 "number" => FieldType.Number,
                 "date" => FieldType.Date,
                 "select" => FieldType.Select,
-                "checkbox" => FieldType.Checkbox,
+                "checkbox" => FieldType.Boolean,
                 "email" => FieldType.Text,
                 "phone" => FieldType.Text,
                 _ => FieldType.Text

@@ -36,9 +36,9 @@ public class FinalizeTemplateHandler : IRequestHandler<FinalizeTemplateCommand, 
         if (!template.TemplateFields.Any())
             throw new ConflictException("Template has no fields. Run Analyze first.");
 
-        // Only Review moves to Approved. The change is saved before mapping, so the returned DTO
-        // shows Approved.
-        template.Status = TemplateStatus.Approved;
+        // Only Review moves to Active. The change is saved before mapping, so the returned DTO
+        // shows Active.
+        template.Status = TemplateStatus.Active;
         await _unitOfWork.SaveChangesAsync(cancellationToken);
 
         return _mapper.Map<TemplateDto>(template);

@@ -14,7 +14,7 @@ public class ReplaceTemplateFileHandler : IRequestHandler<ReplaceTemplateFileCom
     private readonly IMapper _mapper;
     private readonly IDocxParserService _docxParser;
     private readonly IWebRootPathProvider _webRootProvider;
-    private readonly Templates.ITemplatePreviewRenderer _previewRenderer;
+    private readonly Application.Templates.ITemplatePreviewRenderer _previewRenderer;
     private readonly IDocFormatNormalizer _docNormalizer;
 
     public ReplaceTemplateFileHandler(
@@ -22,7 +22,7 @@ public class ReplaceTemplateFileHandler : IRequestHandler<ReplaceTemplateFileCom
         IMapper mapper,
         IDocxParserService docxParser,
         IWebRootPathProvider webRootProvider,
-        Templates.ITemplatePreviewRenderer previewRenderer,
+        Application.Templates.ITemplatePreviewRenderer previewRenderer,
         IDocFormatNormalizer docNormalizer)
     {
         _unitOfWork = unitOfWork;
@@ -152,7 +152,7 @@ public class ReplaceTemplateFileHandler : IRequestHandler<ReplaceTemplateFileCom
                     IsRepeatable = m.IsRepeatable,
                     SortOrder = sortOrder++,
                     RepeaterColumnsJson = m.IsRepeatable && m.RepeaterColumns is { Count: > 0 }
-                        ? Templates.RepeaterSchemaReconciler.Reconcile(null, m.RepeaterColumns)
+                        ? Application.Templates.RepeaterSchemaReconciler.Reconcile(null, m.RepeaterColumns)
                         : null
                 };
 
@@ -177,7 +177,7 @@ public class ReplaceTemplateFileHandler : IRequestHandler<ReplaceTemplateFileCom
                         existing.FieldType = Domain.Enums.FieldType.Repeater;
                     }
                     if (m.RepeaterColumns is { Count: > 0 })
-                        existing.RepeaterColumnsJson = Templates.RepeaterSchemaReconciler.Reconcile(
+                        existing.RepeaterColumnsJson = Application.Templates.RepeaterSchemaReconciler.Reconcile(
                             existing.RepeaterColumnsJson, m.RepeaterColumns);
                 }
             }

@@ -94,7 +94,7 @@ public class NormalizePreviewHandler
         // Any provider other than OpenAi and Claude reads the Gemini key.
         var encryptedKey = provider switch
         {
-            AiProvider.OpenAi => integration?.OpenAiApiKeyEnc,
+            AiProvider.OpenAI => integration?.OpenAiApiKeyEnc,
             AiProvider.Claude => integration?.ClaudeApiKeyEnc,
             _ => integration?.GeminiApiKeyEnc
         };

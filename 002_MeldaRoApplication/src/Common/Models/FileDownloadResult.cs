@@ -1,0 +1,3 @@
+namespace MeldaRo.Application.Common.Models;
+
+public sealed record FileDownloadResult(Stream Content, string ContentType, string FileName);
