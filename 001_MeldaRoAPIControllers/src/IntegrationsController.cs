@@ -11,7 +11,6 @@ using MeldaRo.Application.Features.Integrations.Commands.SaveAiKey;
 using MeldaRo.Application.Features.Integrations.Commands.SaveAiPreference;
 using MeldaRo.Application.Features.Integrations.Commands.SaveGeminiKey;
 using MeldaRo.Application.Features.Integrations.Commands.TestAiConnection;
-using MeldaRo.Application.Features.Integrations.Commands.TestGeminiConnection;
 using MeldaRo.Application.Features.Integrations.Queries.GetAiModels;
 using MeldaRo.Application.Features.Integrations.Queries.GetIntegrationStatus;
 
@@ -27,6 +26,7 @@ public class IntegrationsController : BaseApiController, IActionFilter
     /// Runs before every action here: in the machine-key edition the whole controller answers 404,
     /// including the anonymous model list.
     /// </summary>
+    [NonAction]
     public void OnActionExecuting(ActionExecutingContext context)
     {
         // Resolved per request from RequestServices because the filter is the controller instance
@@ -39,6 +39,7 @@ public class IntegrationsController : BaseApiController, IActionFilter
     /// <summary>
     /// Required by IActionFilter; nothing runs after the action.
     /// </summary>
+    [NonAction]
     public void OnActionExecuted(ActionExecutedContext context) { }
 
     /// <summary>Returns configuration status (configured / not) for each provider — never returns the key itself.</summary>

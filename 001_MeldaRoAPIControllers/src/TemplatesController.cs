@@ -773,8 +773,8 @@ public class TemplatesController : BaseApiController
     }
 
     /// <summary>
-    /// Enqueue extraction job cho mẫu. Mode "key" = extract candidates
-    /// (default), "sdt" = detect SDT tags, "all" = both.
+    /// Runs an extraction on the template. Mode (a number): Markup, Candidate (default, extract
+    /// candidates), ColoredText, Ai, Both.
     /// </summary>
     [HttpPost("{id:guid}/analyze")]
     [ProducesResponseType(typeof(Application.DTOs.Jobs.JobDto), 200)]
@@ -785,9 +785,9 @@ public class TemplatesController : BaseApiController
         [FromBody] AnalyzeTemplateRequest? request = null,
         CancellationToken cancellationToken = default)
     {
-        // A request with no body falls back to AnalyzeMode.Key, and a body that omits Mode gets
+        // A request with no body falls back to AnalyzeMode.Candidate, and a body that omits Mode gets
         // the same value from AnalyzeTemplateRequest's initializer.
-        var mode = request?.Mode ?? Application.Features.Templates.Commands.AnalyzeTemplate.AnalyzeMode.Key;
+        var mode = request?.Mode ?? Application.Features.Templates.Commands.AnalyzeTemplate.AnalyzeMode.Candidate;
         var job = await Mediator.Send(
             new Application.Features.Templates.Commands.AnalyzeTemplate.AnalyzeTemplateCommand(id, CurrentUserId, mode),
             cancellationToken);
@@ -973,14 +973,13 @@ public class TemplatesController : BaseApiController
 }
 
 /// <summary>
-/// Analyze request — chọn extraction mode.
-/// "key" (default) | "sdt" (SDT detector) | "all" (cả hai).
+/// Analyze request — chọn extraction mode (Candidate by default).
 /// </summary>
 public class AnalyzeTemplateRequest
 {
     /// <summary>
-    /// The default is Key, so a JSON body without "mode" behaves like no body at all.
+    /// The default is Candidate, so a JSON body without "mode" behaves like no body at all.
     /// </summary>
     public Application.Features.Templates.Commands.AnalyzeTemplate.AnalyzeMode Mode { get; set; }
-        = Application.Features.Templates.Commands.AnalyzeTemplate.AnalyzeMode.Key;
+        = Application.Features.Templates.Commands.AnalyzeTemplate.AnalyzeMode.Candidate;
 }

@@ -20,17 +20,17 @@ public class DocxNormalizerService : IDocxNormalizerService
         _logger = logger;
     }
 
-    public Task<(byte[] PatchedDocx, List<(string Original, string FieldKey, bool Found)> Results)> CoalesceAndReplaceAsync(
+    public Task<(byte[] bytes, List<(string Oldkey, string Newkey, bool Applied)> report)> CoalesceAndReplaceAsync(
         Stream docxStream,
-        IReadOnlyList<(string Original, string FieldKey)> mappings)
+        IReadOnlyList<(string Oldraw, string Newkey)> mappings)
     {
         // Initialize tracking results
-        var results = mappings.Select(m => (m.Original, m.FieldKey, Found: false)).ToList();
+        var results = mappings.Select(m => (Oldkey: m.Oldraw, m.Newkey, Applied: false)).ToList();
         
         // Longest phrases go first so a phrase that contains a shorter mapped phrase is replaced
         // whole before the shorter one can break it up. For "Full Name" and "Name", the first
         // becomes "{key}" before "Name" is tried.
-        var sortedMappings = mappings.OrderByDescending(m => m.Original.Length).ToList();
+        var sortedMappings = mappings.OrderByDescending(m => m.Oldraw.Length).ToList();
 
         // Copy stream to modify
         using var memoryStream = new MemoryStream();
@@ -64,7 +64,7 @@ public class DocxNormalizerService : IDocxNormalizerService
                 var normalizedFull = Regex.Replace(fullText.Trim(), @"\s+", " ");
 
                 // 2. Check if any mapping overlaps with this paragraph
-                var activeMappings = sortedMappings.Where(m => NormalizeForComparison(normalizedFull).Contains(NormalizeForComparison(m.Original))).ToList();
+                var activeMappings = sortedMappings.Where(m => NormalizeForComparison(normalizedFull).Contains(NormalizeForComparison(m.Oldraw))).ToList();
                 if (activeMappings.Count == 0)
                     continue;
 
@@ -81,8 +81,8 @@ public class DocxNormalizerService : IDocxNormalizerService
                         string modifiedText = textEl.Text!;
                         foreach (var mapping in activeMappings)
                         {
-                            var originalOriginal = mapping.Original;
-                            var originalFieldKey = mapping.FieldKey;
+                            var originalOriginal = mapping.Oldraw;
+                            var originalFieldKey = mapping.Newkey;
 
                             // An ordinal hit replaces every occurrence. A case-insensitive hit
                             // replaces only the first one.
@@ -114,7 +114,7 @@ public class DocxNormalizerService : IDocxNormalizerService
                                 // duplicate mapping pair is never marked past its first entry.
                                 if (results[i].Item1 == originalOriginal && results[i].Item2 == originalFieldKey)
                                 {
-                                    results[i] = (results[i].Original, results[i].FieldKey, true);
+                                    results[i] = (results[i].Oldkey, results[i].Newkey, true);
                                     break;
                                 }
                             }

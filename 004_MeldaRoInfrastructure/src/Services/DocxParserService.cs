@@ -717,15 +717,15 @@ public partial class DocxParserService : IDocxParserService
                 results.Add(new DocxCandidate(key, m.Value, kind, paraIdx, m.Index, suggestedLabel));
 
                 // Date matches claim their span so later passes skip it.
-                if (kind == MarkerKind.ViDate)
+                if (kind == MarkerKind.DateVnComposite)
                     allRanges.Add((m.Index, m.Index + m.Length));
             }
         }
 
         // Date placeholders must run first, so the blanks inside them are claimed before the
         // underscore and dotline passes see them.
-        ProcessPattern(MeldaRo.Infrastructure.Templates.MarkerSyntax.CandidateDateVnRegex, MarkerKind.ViDate, confirmedRanges, "Ngày tháng năm");
-        ProcessPattern(MeldaRo.Infrastructure.Templates.MarkerSyntax.CandidateUnderscoreRegex, MarkerKind.Underscore, allRanges);
+        ProcessPattern(MeldaRo.Infrastructure.Templates.MarkerSyntax.CandidateDateVnRegex, MarkerKind.DateVnComposite, confirmedRanges, "Ngày tháng năm");
+        ProcessPattern(MeldaRo.Infrastructure.Templates.MarkerSyntax.CandidateUnderscoreRegex, MarkerKind.Underline, allRanges);
         ProcessPattern(MeldaRo.Infrastructure.Templates.MarkerSyntax.CandidateDotlineRegex, MarkerKind.Dotline, allRanges);
         foreach (Match m in MeldaRo.Infrastructure.Templates.MarkerSyntax.CandidateBracketRegex.Matches(flatText))
         {

@@ -118,7 +118,7 @@ public sealed class OpenXmlMarkerRewriter : IMarkerRewriter
 
             if (tail.Count > 0)
             {
-                var tailRun = OpenXmlRunEditor.NewRunLike(firstRun, preserveSpace: false);
+                var tailRun = OpenXmlRunEditor.NewRunLike(firstRun);
                 OpenXmlRunEditor.ReplaceRunContent(tailRun, tail);
                 (inserted ?? firstRun).InsertAfterSelf(tailRun);
             }

@@ -51,7 +51,7 @@ internal static class OpenXmlRunEditor
     /// Non-content children — RunProperties in particular — are skipped.
     /// Pure: never modifies <paramref name="run"/>.
     /// </summary>
-    public static List<List<OpenXmlElement>> SplitRunChildrenAt(Run run, IReadOnlyList<int> cutPoints)
+    public static List<List<OpenXmlElement>> SplitRunChildrenAt(Run run, params IReadOnlyList<int> cutPoints)
     {
         // Worked example: text "abcdef" in one Text atom with cuts [2, 4] gives three chunks "ab",
         // "cd", "ef"; cuts [0] give an empty first chunk and then the whole content.

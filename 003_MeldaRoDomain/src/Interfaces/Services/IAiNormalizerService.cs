@@ -21,4 +21,4 @@ public record AiNormalizeSuggestion(
 /// <summary>
 /// ErrorMessage is nullable, so a successful test can carry no message.
 /// </summary>
-public record AiTestResult(bool Success, string? ErrorMessage);
+public record AiTestResult(bool Success, string? ErrorMessage = null);

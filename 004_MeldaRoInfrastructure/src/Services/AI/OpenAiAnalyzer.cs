@@ -21,7 +21,7 @@ public class OpenAiAnalyzer : IAiAnalyzerService
     private readonly HttpClient _http;
     private readonly ILogger<OpenAiAnalyzer> _logger;
 
-    public AiProvider Provider => AiProvider.OpenAi;
+    public AiProvider Provider => AiProvider.OpenAI;
 
     public OpenAiAnalyzer(HttpClient http, ILogger<OpenAiAnalyzer> logger)
     {
