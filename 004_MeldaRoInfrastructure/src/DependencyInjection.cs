@@ -8,6 +8,9 @@ using MeldaRo.Infrastructure.Identity;
 using MeldaRo.Infrastructure.Persistence;
 using MeldaRo.Infrastructure.Services;
 using MeldaRo.Infrastructure.Services.AI;
+using MeldaRo.Infrastructure.Services.Docx;
+using MeldaRo.Infrastructure.Services.Merge;
+using MeldaRo.Infrastructure.Services.Pdf;
 using MeldaRo.Infrastructure.Templates;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
@@ -63,6 +66,11 @@ public static class DependencyInjection
         services.AddScoped<ITemplateSnapshotService, TemplateSnapshotService>();
         services.AddSingleton<IPreviewHistoryStore, InMemoryPreviewHistoryStore>();
         services.AddScoped<ITemplatePackager, TemplatePackager>();
+        services.AddSingleton<ITemplatePreviewRenderer, ClippitTemplatePreviewRenderer>();
+        services.AddSingleton<IDocFormatNormalizer, DevExpressDocConverter>();
+        services.AddSingleton<IPdfConverter, DevExpressPdfConverter>();
+        services.AddSingleton<IDocumentCombiner, OpenXmlPowerToolsDocumentCombiner>();
+        services.AddScoped<IDocxMergeService, DocxMergeService>();
 
         // AI providers, as typed clients; the factory picks one by provider.
         services.AddHttpClient<GeminiAiAnalyzer>();

@@ -16,7 +16,7 @@ public class DevExpressDocConverter : IDocFormatNormalizer
         var kind = Sniff(input);
         // Any zip signature counts as docx; the package contents are not inspected further.
         if (kind == SourceKind.OpenXml)
-            return new DocNormalizeResult(input, ConvertedFromLegacy: false, OriginalFormat: "docx");
+            return new DocNormalizeResult(input, WasConverted: false, SourceFormat: "docx");
 
         // Thrown before the try, so this message reaches the caller as is.
         if (kind == SourceKind.Unknown)
@@ -36,8 +36,8 @@ public class DevExpressDocConverter : IDocFormatNormalizer
 
             return new DocNormalizeResult(
                 output.ToArray(),
-                ConvertedFromLegacy: true,
-                OriginalFormat: kind == SourceKind.Rtf ? "rtf" : "doc");
+                WasConverted: true,
+                SourceFormat: kind == SourceKind.Rtf ? "rtf" : "doc");
         }
         catch (Exception ex) when (ex is not DomainException)
         {
