@@ -84,6 +84,7 @@ public static class DependencyInjection
         services.AddSingleton<ICongAnFingerprintProvider, CongAnFingerprintProvider>();
         services.AddSingleton<IMachineKeyService, MachineKeyService>();
         services.AddScoped<IPerpetualLicenseService, PerpetualLicenseService>();
+        services.AddSingleton<IBalanceIntegrityService, BalanceIntegrityService>();
 
         return services;
     }
