@@ -13,7 +13,7 @@ public sealed record BackupFolderPresetDto(
 
 /// <summary>Summary of the legacy backup files found at a source path.</summary>
 public sealed record LegacyBackupsDto(
-    string SourcePath,
+    string? SourcePath,
     int    FileCount,
     long   TotalSizeBytes
 );

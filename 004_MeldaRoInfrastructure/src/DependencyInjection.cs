@@ -56,6 +56,11 @@ public static class DependencyInjection
         services.AddSingleton<IWebRootPathProvider, WebRootPathProvider>();
         services.AddSingleton<IStorageSettingsService, StorageSettingsService>();
 
+        // Backups (offline mode only) and the auto-backup that their settings describe.
+        services.AddSingleton<IBackupSettingsService, BackupSettingsService>();
+        services.AddSingleton<IBackupManager, BackupManager>();
+        services.AddHostedService<AutoBackupService>();
+
         // Word processing.
         services.AddScoped<IDocxParserService, DocxParserService>();
         services.AddScoped<IDocxNormalizerService, DocxNormalizerService>();

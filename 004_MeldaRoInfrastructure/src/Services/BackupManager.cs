@@ -62,7 +62,7 @@ public sealed class BackupManager : IBackupManager
 
         // MELDARO_DATA_DIR overrides the default per-user application data folder for both the
         // database and the default backup folder.
-        var baseDataDir = System.Environment.GetEnvironmentVariable("MELDARO_DATA_DIR");
+        var baseDataDir = configuration["MELDARO_DATA_DIR"];
         if (string.IsNullOrWhiteSpace(baseDataDir))
         {
             baseDataDir = Path.Combine(
@@ -101,6 +101,9 @@ public sealed class BackupManager : IBackupManager
 
         Directory.CreateDirectory(BackupDirectory);
         var settings = _settings.GetSettings();
+        // The database runs in WAL mode: closing the pooled idle connections lets the last close
+        // checkpoint the WAL into data.db, so the copy below holds the data.
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
 
         var createdAt = DateTime.Now;
         // One backup per calendar day: a second run on the same day overwrites that day's file,
