@@ -12,6 +12,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using MeldaRo.Application.Common.Interfaces;
+using MeldaRo.Application.Services;
 using MeldaRo.Domain.Entities;
 
 namespace MeldaRo.API.Controllers;
@@ -35,17 +36,20 @@ public class PaymentWebhookController : ControllerBase
     private readonly ILicenseKeyVerifier _verifier;
     private readonly IConfiguration _configuration;
     private readonly ILogger<PaymentWebhookController> _logger;
+    private readonly LicenseGrantService _grants;
 
     public PaymentWebhookController(
         IPaymentDbContext db,
         ILicenseKeyVerifier verifier,
         IConfiguration configuration,
-        ILogger<PaymentWebhookController> logger)
+        ILogger<PaymentWebhookController> logger,
+        LicenseGrantService grants)
     {
         _db = db;
         _verifier = verifier;
         _configuration = configuration;
         _logger = logger;
+        _grants = grants;
     }
 
     [HttpPost]
@@ -186,62 +190,11 @@ public class PaymentWebhookController : ControllerBase
     private async Task ApplyGrantAsync(
         User user, LicenseTokenPayload tokenPayload, DateTime approvedAt, CancellationToken ct)
     {
-        var now = DateTime.UtcNow;
-        // The changes to the tracked user are saved only by the single SaveChangesAsync below.
-        user.LastSeenAt = now;
-
-        switch (tokenPayload.Kind)
-        {
-            case "credit_pack":
-            case "free_bonus":
-                // "is not > 0" rejects both null and non-positive credits. The exception
-                // propagates with nothing saved and no nonce recorded, so a retry can try again.
-                if (tokenPayload.Credits is not > 0)
-                    throw new InvalidOperationException("credit_pack token missing valid credits field.");
-                user.ExportCreditsBalance += tokenPayload.Credits.Value;
-                break;
-
-            case "subscription":
-                if (tokenPayload.Days is not > 0)
-                    throw new InvalidOperationException("subscription token missing valid days field.");
-                // Renewing the same, still-active package extends it from its current expiry.
-                // Example: 5 days left plus 30 gives 35. A different or expired package restarts
-                // at now + Days.
-                if (user.PackageCode == tokenPayload.Code &&
-                    user.PackageExpiresAt.HasValue && user.PackageExpiresAt.Value > now)
-                    user.PackageExpiresAt = user.PackageExpiresAt.Value.AddDays(tokenPayload.Days.Value);
-                else
-                    user.PackageExpiresAt = now.AddDays(tokenPayload.Days.Value);
-                user.PackageCode = tokenPayload.Code;
-                user.Plan = tokenPayload.Code;
-                // A subscription grant resets the monthly usage counter and its reset time.
-                user.MonthlyExportsUsed = 0;
-                user.MonthlyResetAt = now;
-                break;
-
-            default:
-                // Unknown kinds throw before the nonce is stored, so the token stays unredeemed.
-                throw new InvalidOperationException($"Unsupported license kind: '{tokenPayload.Kind}'.");
-        }
-
-        // Record nonce in same SaveChanges — atomic: grant + replay-protection are
-        // committed or neither is committed (no partial state on unexpected exception).
-        var redeemed = new RedeemedLicense
-        {
-            UserId = user.Id,
-            Nonce = tokenPayload.Nonce,
-            PackageCode = tokenPayload.Code,
-            Kind = tokenPayload.Kind,
-            CreditsGranted = tokenPayload.Credits,
-            DaysGranted = tokenPayload.Days,
-            MonthlyGranted = tokenPayload.Monthly,
-            RedeemedAt = approvedAt,
-            HwFingerprint = null, // online webhook — no device fingerprint
-        };
-        _db.RedeemedLicenses.Add(redeemed);
-        // One save commits the balance or plan change together with the nonce record, so a failure
-        // leaves neither.
-        await _db.SaveChangesAsync(ct);
+        // The grant rules, the balance signature and the nonce record live in LicenseGrantService,
+        // which RedeemLicense shares.
+        await _grants.ApplyGrantAsync(user, tokenPayload, approvedAt,
+            hwFingerprint: null, // online webhook — no device fingerprint
+            ct);
 
         _logger.LogInformation(
             "PaymentWebhook: grant applied — userId={UserId} kind={Kind} pkg={Pkg} nonce={Nonce}",

@@ -2,6 +2,7 @@ using System.Reflection;
 using FluentValidation;
 using MeldaRo.Application.Common.Behaviours;
 using MeldaRo.Application.Common.Mappings;
+using MeldaRo.Application.Services;
 using MeldaRo.Application.Services.AI;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -25,6 +26,7 @@ public static class DependencyInjection
         services.AddValidatorsFromAssembly(assembly, includeInternalTypes: true);
         services.AddAutoMapper(cfg => cfg.AddProfile<MappingProfile>());
         services.AddScoped<AiAnalyzerFactory>();
+        services.AddScoped<LicenseGrantService>();
 
         return services;
     }

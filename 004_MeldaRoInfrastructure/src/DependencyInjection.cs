@@ -83,6 +83,7 @@ public static class DependencyInjection
         // Licensing.
         services.AddSingleton<ICongAnFingerprintProvider, CongAnFingerprintProvider>();
         services.AddSingleton<IMachineKeyService, MachineKeyService>();
+        services.AddSingleton<ILicenseKeyVerifier, LicenseKeyVerifier>();
         services.AddScoped<IPerpetualLicenseService, PerpetualLicenseService>();
         services.AddSingleton<IBalanceIntegrityService, BalanceIntegrityService>();
 
