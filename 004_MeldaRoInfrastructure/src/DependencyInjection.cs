@@ -72,10 +72,10 @@ public static class DependencyInjection
         services.AddSingleton<IDocumentCombiner, OpenXmlPowerToolsDocumentCombiner>();
         services.AddScoped<IDocxMergeService, DocxMergeService>();
 
-        // AI providers, as typed clients; the factory picks one by provider.
-        services.AddHttpClient<GeminiAiAnalyzer>();
-        services.AddHttpClient<OpenAiAnalyzer>();
-        services.AddHttpClient<ClaudeAnalyzer>();
+        // AI providers, as typed clients on the Ai:*:BaseUrl addresses; the factory picks one by provider.
+        services.AddHttpClient<GeminiAiAnalyzer>(c => c.BaseAddress = new Uri(configuration["Ai:Gemini:BaseUrl"]!));
+        services.AddHttpClient<OpenAiAnalyzer>(c => c.BaseAddress = new Uri(configuration["Ai:OpenAI:BaseUrl"]!));
+        services.AddHttpClient<ClaudeAnalyzer>(c => c.BaseAddress = new Uri(configuration["Ai:Claude:BaseUrl"]!));
         services.AddTransient<IAiAnalyzerService>(sp => sp.GetRequiredService<GeminiAiAnalyzer>());
         services.AddTransient<IAiAnalyzerService>(sp => sp.GetRequiredService<OpenAiAnalyzer>());
         services.AddTransient<IAiAnalyzerService>(sp => sp.GetRequiredService<ClaudeAnalyzer>());

@@ -15,7 +15,8 @@ namespace MeldaRo.Infrastructure.Services.AI;
 /// </summary>
 public class ClaudeAnalyzer : IAiAnalyzerService
 {
-    private const string Endpoint = "https://api.anthropic.com/v1/messages";
+    // Relative to the client's BaseAddress, set from Ai:Claude:BaseUrl.
+    private const string Endpoint = "v1/messages";
     private const string AnthropicVersion = "2023-06-01";
 
     private readonly HttpClient _http;

@@ -14,7 +14,8 @@ namespace MeldaRo.Infrastructure.Services.AI;
 public class GeminiAiAnalyzer : IAiAnalyzerService
 {
     public AiProvider Provider => AiProvider.Gemini;
-    private const string EndpointTemplate = "https://generativelanguage.googleapis.com/v1beta/models/{0}:generateContent";
+    // Relative to the client's BaseAddress, set from Ai:Gemini:BaseUrl.
+    private const string EndpointTemplate = "v1beta/models/{0}:generateContent";
 
     private readonly HttpClient _http;
     private readonly ILogger<GeminiAiAnalyzer> _logger;

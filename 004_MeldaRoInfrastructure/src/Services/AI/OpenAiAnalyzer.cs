@@ -16,7 +16,8 @@ namespace MeldaRo.Infrastructure.Services.AI;
 /// </summary>
 public class OpenAiAnalyzer : IAiAnalyzerService
 {
-    private const string Endpoint = "https://api.openai.com/v1/chat/completions";
+    // Relative to the client's BaseAddress, set from Ai:OpenAI:BaseUrl.
+    private const string Endpoint = "v1/chat/completions";
 
     private readonly HttpClient _http;
     private readonly ILogger<OpenAiAnalyzer> _logger;

@@ -6,7 +6,7 @@ public class SaveGeminiKeyValidator : AbstractValidator<SaveGeminiKeyCommand>
 {
     public SaveGeminiKeyValidator()
     {
-        // A null, empty or all-whitespace key fails here, the same rule as the connection test.
+        // A null, empty or all-whitespace key fails here.
         RuleFor(x => x.ApiKey).NotEmpty().WithMessage("ApiKey is required.");
     }
 }
