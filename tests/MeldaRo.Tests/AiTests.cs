@@ -1,42 +1,7 @@
-// The stand-in server's own Program would clash with the API's.
-extern alias StandIns;
-
 using System.Net.Http.Json;
 using System.Text.Json;
-using StandIns::MeldaRo.StandIns;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 
 namespace MeldaRo.Tests;
-
-/// <summary>The program with the three AI providers' base URLs on the stand-in server, run in process.</summary>
-public class AiFactory : ApiFactory
-{
-    private readonly WebApplication _standIns = StartStandIns();
-
-    private static WebApplication StartStandIns()
-    {
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        var app = builder.Build();
-        StandInEndpoints.Map(app);
-        app.StartAsync().GetAwaiter().GetResult();
-        return app;
-    }
-
-    protected override IDictionary<string, string?> Settings => new Dictionary<string, string?>
-    {
-        ["Ai:OpenAI:BaseUrl"] = _standIns.Urls.Single() + "/",
-        ["Ai:Gemini:BaseUrl"] = _standIns.Urls.Single() + "/",
-        ["Ai:Claude:BaseUrl"] = _standIns.Urls.Single() + "/",
-    };
-
-    protected override void Dispose(bool disposing)
-    {
-        base.Dispose(disposing);
-        _standIns.StopAsync().GetAwaiter().GetResult();
-    }
-}
 
 public class PerpetualEditionFactory : ApiFactory
 {
@@ -46,12 +11,12 @@ public class PerpetualEditionFactory : ApiFactory
     };
 }
 
-public class AiTests : IClassFixture<AiFactory>, IClassFixture<PerpetualEditionFactory>
+public class AiTests : IClassFixture<StandInFactory>, IClassFixture<PerpetualEditionFactory>
 {
-    private readonly AiFactory _factory;
+    private readonly StandInFactory _factory;
     private readonly PerpetualEditionFactory _perpetual;
 
-    public AiTests(AiFactory factory, PerpetualEditionFactory perpetual) => (_factory, _perpetual) = (factory, perpetual);
+    public AiTests(StandInFactory factory, PerpetualEditionFactory perpetual) => (_factory, _perpetual) = (factory, perpetual);
 
     private static async Task<(string Template, string File)> TemplateWith(HttpClient client, params string[] paragraphs)
     {

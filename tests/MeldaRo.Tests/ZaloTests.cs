@@ -1,44 +1,12 @@
-extern alias StandIns;
-
 using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace MeldaRo.Tests;
 
-public class ZaloTests : IClassFixture<ZaloTests.Factory>
+public class ZaloTests : IClassFixture<StandInFactory>
 {
-    /// <summary>The program with Zalo pointed at the stand-in server, started in process.</summary>
-    public sealed class Factory : ApiFactory, IAsyncLifetime
-    {
-        private WebApplication? _standIns;
-        private string _url = "";
+    private readonly StandInFactory _factory;
 
-        protected override IDictionary<string, string?> Settings => new Dictionary<string, string?>
-        {
-            ["Zalo:OAuthBaseUrl"] = _url,
-            ["Zalo:GraphBaseUrl"] = _url,
-        };
-
-        public async Task InitializeAsync()
-        {
-            var builder = WebApplication.CreateBuilder();
-            builder.WebHost.UseUrls("http://127.0.0.1:0");
-            _standIns = builder.Build();
-            StandIns::MeldaRo.StandIns.StandInEndpoints.Map(_standIns);
-            await _standIns.StartAsync();
-            _url = _standIns.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/";
-        }
-
-        async Task IAsyncLifetime.DisposeAsync() => await _standIns!.DisposeAsync();
-    }
-
-    private readonly Factory _factory;
-
-    public ZaloTests(Factory factory) => _factory = factory;
+    public ZaloTests(StandInFactory factory) => _factory = factory;
 
     [Fact]
     public async Task A_zalo_code_signs_in_the_same_new_account_and_an_empty_code_is_refused()
