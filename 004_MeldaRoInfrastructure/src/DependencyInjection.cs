@@ -71,6 +71,7 @@ public static class DependencyInjection
         services.AddSingleton<IPdfConverter, DevExpressPdfConverter>();
         services.AddSingleton<IDocumentCombiner, OpenXmlPowerToolsDocumentCombiner>();
         services.AddScoped<IDocxMergeService, DocxMergeService>();
+        services.AddSingleton<IExcelService, ExcelService>();
 
         // AI providers, as typed clients; the factory picks one by provider.
         services.AddHttpClient<GeminiAiAnalyzer>();

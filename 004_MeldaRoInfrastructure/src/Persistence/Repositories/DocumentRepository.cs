@@ -44,6 +44,7 @@ public class DocumentRepository : Repository<DocumentPackage>, IDocumentReposito
     {
         return await _dbSet
             .Include(d => d.FieldValues).ThenInclude(v => v.TemplateField)
+            .Include(d => d.Outputs)
             .FirstOrDefaultAsync(d => d.Id == id, cancellationToken);
     }
 

@@ -131,11 +131,11 @@ public class ExportDocumentHandler(
         // writes a NEW file instead of overwriting the previous one. Outputs without a
         // prior history start from 1.
         var priorOutputs = await unitOfWork.Documents.GetOutputsAsync(request.DocumentId, cancellationToken);
-        // Version is one more than the highest version among outputs for the files being exported.
-        // For example, prior versions 1 and 3 give 4. Merged outputs have no TemplateFileId, so
-        // they never count here.
+        // Version is one more than the highest version among outputs for the files being exported
+        // and merged outputs (which have no TemplateFileId). For example, prior versions 1 and 3
+        // give 4.
         var exportVersion = priorOutputs
-            .Where(o => o.TemplateFileId.HasValue && files.Any(f => f.Id == o.TemplateFileId))
+            .Where(o => !o.TemplateFileId.HasValue || files.Any(f => f.Id == o.TemplateFileId))
             .Select(o => o.ExportVersion)
             .DefaultIfEmpty(0)
             .Max() + 1;

@@ -6,6 +6,7 @@ using MeldaRo.Application.DTOs.Templates;
 using MeldaRo.Application.Features.Documents.Commands.ExportDocument;
 using MeldaRo.Application.Templates;
 using MeldaRo.Domain.Entities;
+using MeldaRo.Domain.Exceptions;
 using MeldaRo.Domain.Interfaces;
 using MeldaRo.Domain.Interfaces.Services;
 
@@ -53,7 +54,7 @@ public class BulkCreateDocumentsHandler : IRequestHandler<BulkCreateDocumentsCom
             _logger.LogWarning(ex, "Failed to parse Excel for template {TemplateId}", request.TemplateId);
             // The parser's own error is logged but not returned; the caller sees only this
             // message.
-            throw new Exception("Cannot read Excel file. Make sure the file is a valid .xlsx file.");
+            throw new DomainException("Cannot read Excel file. Make sure the file is a valid .xlsx file.");
         }
 
         // Every record ends up counted once in either SuccessCount or FailureCount.
