@@ -76,6 +76,7 @@ public static class DependencyInjection
         services.AddSingleton<IPdfConverter, DevExpressPdfConverter>();
         services.AddSingleton<IDocumentCombiner, OpenXmlPowerToolsDocumentCombiner>();
         services.AddScoped<IDocxMergeService, DocxMergeService>();
+        services.AddSingleton<IExcelService, ExcelService>();
 
         // AI providers, as typed clients on the Ai:*:BaseUrl addresses; the factory picks one by provider.
         services.AddHttpClient<GeminiAiAnalyzer>(c => c.BaseAddress = new Uri(configuration["Ai:Gemini:BaseUrl"]!));
