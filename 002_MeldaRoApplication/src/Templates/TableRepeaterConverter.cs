@@ -91,8 +91,14 @@ public static class TableRepeaterConverter
             Required:  false,
             SortOrder: i)).ToList();
 
-        return JsonSerializer.Serialize(schema, SchemaJsonOpts);
+        return BuildRepeaterColumnsJson(schema);
     }
+
+    /// <summary>
+    /// The RepeaterColumnsJson of a repeater field: camelCase, null members left out.
+    /// </summary>
+    public static string BuildRepeaterColumnsJson(IReadOnlyList<RepeaterColumn> schema)
+        => JsonSerializer.Serialize(schema, SchemaJsonOpts);
 }
 
 public record PendingRepeaterField(string RootKey, string RepeaterColumnsJson);

@@ -9,7 +9,7 @@ namespace MeldaRo.Infrastructure.Services;
 /// <summary>
 /// Write pass — <see cref="IDocxParserService.PromoteCandidates"/> turns accepted
 /// candidate spans into real <c>{key}</c> markers by literal-string regex
-/// replacement on each paragraph's flattened text.
+/// replacement at each candidate's own paragraph and offset in the flattened text.
 /// </summary>
 public partial class DocxParserService
 {
@@ -23,17 +23,19 @@ public partial class DocxParserService
         if (promotions.Count == 0 || !File.Exists(path)) return 0;
 
         // One literal regex per promotion, anchored exactly on the candidate's own text.
-        var rules = new List<(Regex Regex, string Replacement)>(promotions.Count);
+        var rules = new List<(Regex Regex, string Replacement, CandidatePromotion Promotion)>(promotions.Count);
         foreach (var p in promotions)
         {
             // The raw text is escaped so dots and brackets in blanks such as "......" match
             // literally.
             var escaped = Regex.Escape(p.RawText);
             rules.Add((new Regex(escaped, RegexOptions.CultureInvariant),
-                       "{" + p.NewKey + "}"));
+                       "{" + p.NewKey + "}", p));
         }
 
         int totalHits = 0;
+        // Paragraphs are numbered as ParseCandidates numbers them: body, headers, footers.
+        int paraIdx = -1;
         using var doc = WordprocessingDocument.Open(path, true);
         var mainPart = doc.MainDocumentPart;
         if (mainPart is null) return 0;
@@ -45,18 +47,20 @@ public partial class DocxParserService
         {
             foreach (var para in root.Descendants<Paragraph>().ToList())
             {
+                paraIdx++;
                 var runs = para.Elements<Run>().ToList();
                 if (runs.Count == 0) continue;
 
                 var flat = string.Concat(runs.SelectMany(r => r.Descendants<Text>()).Select(t => t.Text));
                 var updated = flat;
-                // Rules apply in the given order, each to the result of the one before; a later
-                // rule can match text an earlier one inserted. totalHits counts once per paragraph
-                // and rule, not per match.
-                foreach (var (regex, replacement) in rules)
+                // Each rule replaces one match from its candidate's offset, last offset first, so
+                // the offsets of the spans before it still hold. totalHits counts once per rule.
+                foreach (var (regex, replacement, promotion) in rules
+                             .Where(r => r.Promotion.ParagraphIndex == paraIdx)
+                             .OrderByDescending(r => r.Promotion.StartOffset))
                 {
                     var before = updated;
-                    updated = regex.Replace(updated, replacement);
+                    updated = regex.Replace(updated, replacement, 1, Math.Min(promotion.StartOffset, updated.Length));
                     if (updated != before) totalHits++;
                 }
                 if (updated == flat) continue;
