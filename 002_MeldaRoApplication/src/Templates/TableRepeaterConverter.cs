@@ -1,5 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using MeldaRo.Domain.Entities;
+using MeldaRo.Domain.Enums;
+using MeldaRo.Domain.Interfaces;
 using MeldaRo.Domain.Interfaces.Services;
 
 namespace MeldaRo.Application.Templates;
@@ -99,6 +102,31 @@ public static class TableRepeaterConverter
     /// </summary>
     public static string BuildRepeaterColumnsJson(IReadOnlyList<RepeaterColumn> schema)
         => JsonSerializer.Serialize(schema, SchemaJsonOpts);
+
+    /// <summary>
+    /// Adds the Repeater field of a rewritten table and its link to the file; saving is the
+    /// caller's.
+    /// </summary>
+    public static async Task<TemplateField> AddRepeaterFieldAsync(
+        IUnitOfWork unitOfWork, TemplateFile file, PendingRepeaterField pending, string? groupName, int sortOrder,
+        CancellationToken cancellationToken)
+    {
+        var field = new TemplateField
+        {
+            TemplatePackageId = file.TemplatePackageId,
+            FieldKey = pending.RootKey,
+            DefaultLabel = RepeaterSchemaReconciler.HumanizeKey(pending.RootKey) ?? pending.RootKey,
+            FieldType = FieldType.Repeater,
+            IsRepeatable = true,
+            RepeaterColumnsJson = pending.RepeaterColumnsJson,
+            GroupName = groupName,
+            SortOrder = sortOrder
+        };
+        await unitOfWork.Templates.AddFieldAsync(field, cancellationToken);
+        await unitOfWork.Templates.AddFileFieldAsync(
+            new TemplateFileField { TemplateFileId = file.Id, TemplateFieldId = field.Id }, cancellationToken);
+        return field;
+    }
 }
 
 public record PendingRepeaterField(string RootKey, string RepeaterColumnsJson);

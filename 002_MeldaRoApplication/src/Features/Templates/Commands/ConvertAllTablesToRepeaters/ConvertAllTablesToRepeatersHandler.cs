@@ -5,7 +5,6 @@ using MeldaRo.Application.Common.Interfaces;
 using MeldaRo.Application.DTOs.Templates;
 using MeldaRo.Application.Templates;
 using MeldaRo.Domain.Entities;
-using MeldaRo.Domain.Enums;
 using MeldaRo.Domain.Exceptions;
 using MeldaRo.Domain.Interfaces;
 using MeldaRo.Domain.Interfaces.Services;
@@ -77,23 +76,8 @@ public class ConvertAllTablesToRepeatersHandler : IRequestHandler<ConvertAllTabl
         var sortOrder = template.TemplateFields.Count;
         var fields = new List<TemplateField>(pending.Count);
         foreach (var p in pending)
-        {
-            var field = new TemplateField
-            {
-                TemplatePackageId = template.Id,
-                FieldKey = p.RootKey,
-                DefaultLabel = RepeaterSchemaReconciler.HumanizeKey(p.RootKey) ?? p.RootKey,
-                FieldType = FieldType.Repeater,
-                IsRepeatable = true,
-                RepeaterColumnsJson = p.RepeaterColumnsJson,
-                SortOrder = sortOrder++
-            };
-            await _unitOfWork.Templates.AddFieldAsync(field, cancellationToken);
-            await _unitOfWork.Templates.AddFileFieldAsync(
-                new TemplateFileField { TemplateFileId = templateFile.Id, TemplateFieldId = field.Id },
-                cancellationToken);
-            fields.Add(field);
-        }
+            fields.Add(await TableRepeaterConverter.AddRepeaterFieldAsync(
+                _unitOfWork, templateFile, p, groupName: null, sortOrder++, cancellationToken));
         await _unitOfWork.SaveChangesAsync(cancellationToken);
 
         return _mapper.Map<List<TemplateFieldDto>>(fields);

@@ -5,7 +5,6 @@ using MeldaRo.Application.Common.Interfaces;
 using MeldaRo.Application.DTOs.Templates;
 using MeldaRo.Application.Templates;
 using MeldaRo.Domain.Entities;
-using MeldaRo.Domain.Enums;
 using MeldaRo.Domain.Exceptions;
 using MeldaRo.Domain.Interfaces;
 using MeldaRo.Domain.Interfaces.Services;
@@ -101,23 +100,13 @@ public class CreateRepeaterFromTableHandler : IRequestHandler<CreateRepeaterFrom
             throw;
         }
 
-        var field = new TemplateField
-        {
-            TemplatePackageId = template.Id,
-            FieldKey = rootKey,
-            DefaultLabel = RepeaterSchemaReconciler.HumanizeKey(rootKey) ?? rootKey,
-            FieldType = FieldType.Repeater,
-            IsRepeatable = true,
-            RepeaterColumnsJson = TableRepeaterConverter.BuildRepeaterColumnsJson(columns
-                .Select(c => new RepeaterColumn(c.Key, c.Label, c.Type, c.Required, c.SortOrder))
-                .ToList()),
-            GroupName = string.IsNullOrWhiteSpace(request.GroupName) ? null : request.GroupName.Trim(),
-            SortOrder = template.TemplateFields.Count
-        };
-        await _unitOfWork.Templates.AddFieldAsync(field, cancellationToken);
-        await _unitOfWork.Templates.AddFileFieldAsync(
-            new TemplateFileField { TemplateFileId = templateFile.Id, TemplateFieldId = field.Id },
-            cancellationToken);
+        var columnsJson = TableRepeaterConverter.BuildRepeaterColumnsJson(columns
+            .Select(c => new RepeaterColumn(c.Key, c.Label, c.Type, c.Required, c.SortOrder))
+            .ToList());
+        var field = await TableRepeaterConverter.AddRepeaterFieldAsync(
+            _unitOfWork, templateFile, new PendingRepeaterField(rootKey, columnsJson),
+            string.IsNullOrWhiteSpace(request.GroupName) ? null : request.GroupName.Trim(),
+            template.TemplateFields.Count, cancellationToken);
         await _unitOfWork.SaveChangesAsync(cancellationToken);
 
         return _mapper.Map<TemplateFieldDto>(field);
