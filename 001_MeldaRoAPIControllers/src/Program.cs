@@ -7,6 +7,7 @@ using MeldaRo.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.HttpOverrides;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.IdentityModel.Tokens;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -15,9 +16,15 @@ var configuration = builder.Configuration;
 builder.Services.AddApplication();
 builder.Services.AddInfrastructure(configuration);
 
-// The controllers check ModelState themselves (AuthController answers 422).
+// A body or form value that does not bind answers 422 with the same body as a ValidationException.
 builder.Services.AddControllers(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
-    .ConfigureApiBehaviorOptions(o => o.SuppressModelStateInvalidFilter = true);
+    .ConfigureApiBehaviorOptions(o => o.InvalidModelStateResponseFactory = context =>
+        new UnprocessableEntityObjectResult(new
+        {
+            error = "One or more validation failures have occurred.",
+            errors = context.ModelState.Where(e => e.Value!.Errors.Count > 0)
+                .ToDictionary(e => e.Key, e => e.Value!.Errors.Select(x => x.ErrorMessage).ToArray()),
+        }));
 builder.Services.AddExceptionHandler<ApiExceptionHandler>();
 builder.Services.AddProblemDetails();
 // The package import routes take up to 500 MB.

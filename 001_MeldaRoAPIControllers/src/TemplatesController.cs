@@ -343,6 +343,10 @@ public class TemplatesController : BaseApiController
     /// Upload file .docx vào template.
     /// </summary>
     [HttpPost("{id:guid}/files/upload")]
+    // The handler's own limit decides: up to the 500 MB the storage settings allow, and the form's
+    // own headers.
+    [RequestSizeLimit(524_388_000)]
+    [RequestFormLimits(MultipartBodyLengthLimit = 524_388_000)]
     [ProducesResponseType(typeof(Application.DTOs.Templates.TemplateFileDto), 201)]
     [ProducesResponseType(400)]
     [ProducesResponseType(401)]
@@ -373,6 +377,10 @@ public class TemplatesController : BaseApiController
     /// Thay thế nội dung file .docx đã upload.
     /// </summary>
     [HttpPost("{id:guid}/files/{fileId:guid}/replace")]
+    // The handler's own limit decides: up to the 500 MB the storage settings allow, and the form's
+    // own headers.
+    [RequestSizeLimit(524_388_000)]
+    [RequestFormLimits(MultipartBodyLengthLimit = 524_388_000)]
     [ProducesResponseType(typeof(Application.DTOs.Templates.TemplateFileDto), 200)]
     [ProducesResponseType(400)]
     [ProducesResponseType(401)]
@@ -706,6 +714,10 @@ public class TemplatesController : BaseApiController
     /// Upload file .zip chứa nhiều file .docx vào template.
     /// </summary>
     [HttpPost("{id:guid}/files/upload-zip")]
+    // The handler's own limit decides: up to the 2 GB the storage settings allow, and the form's
+    // own headers.
+    [RequestSizeLimit(2_147_583_648)]
+    [RequestFormLimits(MultipartBodyLengthLimit = 2_147_583_648)]
     [ProducesResponseType(typeof(List<TemplateFileDto>), 201)]
     [ProducesResponseType(400)]
     [ProducesResponseType(401)]

@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace MeldaRo.Tests;
 
@@ -104,11 +106,14 @@ public class AiTests : IClassFixture<StandInFactory>, IClassFixture<PerpetualEdi
     }
 
     [Fact]
-    public async Task Normalize_preview_suggests_keys_that_apply_writes_as_markers()
+    public async Task Normalize_preview_suggests_keys_that_apply_writes_as_markers_of_the_linked_fields()
     {
         var client = await _factory.NewUserAsync();
         await client.PostJson("/api/Integrations/gemini-key", new { apiKey = "k" }, 204);
-        var (id, file) = await TemplateWith(client, "Họ và tên: ........", "Nơi sinh: [Nơi sinh]");
+        var (id, file) = await TemplateWith(client, "Bên A: Công ty X", "Họ và tên: ........", "Ngày sinh: __________", "Nơi sinh: [Nơi sinh]");
+        await client.PostJson($"/api/Templates/{id}/files/{file}/format-text",
+            new { paragraphIndex = 0, charOffset = 7, length = 9, selectedText = "Công ty X", toggleBold = true });
+        await client.PostJson($"/api/Templates/{id}/fields", new { fieldKey = "ho_va_ten", defaultLabel = "Họ và tên", fieldType = 0 }, 201);
 
         var preview = await client.PostJson($"/api/Templates/{id}/files/{file}/normalize-preview", new { });
         var mappings = preview.GetProperty("mappings").EnumerateArray().Select(m => new
@@ -118,12 +123,16 @@ public class AiTests : IClassFixture<StandInFactory>, IClassFixture<PerpetualEdi
             label = m.GetProperty("label").GetString(),
             fieldType = m.GetProperty("fieldType").GetString(),
         }).ToList();
-        Assert.Equal(["hoVaTen", "noiSinh"], mappings.Select(m => m.fieldCode));
+        Assert.Equal(["hoVaTen", "ngaySinh", "noiSinh"], mappings.Select(m => m.fieldCode));
 
+        // hoVaTen is the existing field ho_va_ten, and its marker is written so; the underscores
+        // leave the bold run of another paragraph as it was.
         var applied = await client.PostJson($"/api/Templates/{id}/files/{file}/apply-normalization", mappings);
         Assert.Equal(2, applied.GetProperty("fieldsCreated").GetInt32());
-        var text = TestDocs.Text(await client.GetByteArrayAsync($"/api/Templates/{id}/files/{file}/download"));
-        Assert.Equal("Họ và tên: {hoVaTen}\nNơi sinh: {noiSinh}", text);
+        var bytes = await client.GetByteArrayAsync($"/api/Templates/{id}/files/{file}/download");
+        Assert.Equal("Bên A: Công ty X\nHọ và tên: {ho_va_ten}\nNgày sinh: {ngaySinh}\nNơi sinh: {noiSinh}", TestDocs.Text(bytes));
+        using var doc = WordprocessingDocument.Open(new MemoryStream(bytes), false);
+        Assert.NotNull(doc.MainDocumentPart!.Document.Descendants<Run>().Single(r => r.InnerText == "Công ty X").RunProperties?.Bold);
     }
 
     [Fact]

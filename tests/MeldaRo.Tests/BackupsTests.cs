@@ -59,6 +59,17 @@ public class BackupsTests : IClassFixture<ApiFactory>
 
         Assert.Equal(204, (int)(await client.DeleteAsync($"/api/backups/{name}")).StatusCode);
         Assert.Equal(0, (await client.GetJson("/api/backups")).GetProperty("items").GetArrayLength());
+
+        // Retention and interval stay at least 1, so a new backup is kept; a blank folder is none.
+        put = await client.PutAsJsonAsync("/api/backups/settings", new
+        {
+            autoBackupEnabled = false, intervalHours = 0, retentionDays = 0, compressionEnabled = true, backupDirectoryOverride = " ",
+        });
+        settings = await put.Json();
+        Assert.Equal((1, 1), (settings.GetProperty("intervalHours").GetInt32(), settings.GetProperty("retentionDays").GetInt32()));
+        Assert.Equal(System.Text.Json.JsonValueKind.Null, settings.GetProperty("backupDirectoryOverride").ValueKind);
+        await client.PostJson("/api/backups/create-now", new { });
+        Assert.Equal(1, (await client.GetJson("/api/backups")).GetProperty("items").GetArrayLength());
     }
 
     [Fact]

@@ -41,6 +41,7 @@ public class TemplateAuthoringTests : IClassFixture<ApiFactory>
 
         var added = await client.PostJson($"/api/Templates/{id}/fields", new { fieldKey = "so_cmnd", defaultLabel = "Số CMND", fieldType = 0 }, 201);
         await client.PostJson($"/api/Templates/{id}/fields", new { fieldKey = "1-bad", defaultLabel = "x", fieldType = 0 }, 422);
+        await client.PostJson($"/api/Templates/{id}/fields", new { fieldKey = "Ho_Ten", defaultLabel = "x", fieldType = 0 }, 400);
         var fields = await Fields(client, id);
         var hoTen = Id(fields.Single(f => f.GetProperty("fieldKey").GetString() == "ho_ten"));
         var diaChi = Id(fields.Single(f => f.GetProperty("fieldKey").GetString() == "dia_chi"));

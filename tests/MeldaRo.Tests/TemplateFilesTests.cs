@@ -63,6 +63,9 @@ public class TemplateFilesTests : IClassFixture<TemplateFilesFactory>
             TestDocs.Form(TestDocs.Docx(["Số điện thoại: {so_dien_thoai}"]), "moi.docx"));
         Assert.Equal(200, (int)replaced.StatusCode);
         Assert.Equal(["so_dien_thoai"], (await replaced.Json()).GetProperty("fieldKeys").EnumerateArray().Select(k => k.GetString()));
+        // A refused replacement leaves the stored file as it was.
+        var junk = await client.PostAsync($"/api/Templates/{id}/files/{first}/replace", TestDocs.Form("junk"u8.ToArray(), "junk.docx"));
+        Assert.Equal(400, (int)junk.StatusCode);
 
         var downloaded = await client.GetByteArrayAsync($"/api/Templates/{id}/files/{first}/download");
         Assert.Contains("{so_dien_thoai}", TestDocs.Text(downloaded));

@@ -17,6 +17,8 @@ public class TemplatesTests : IClassFixture<ApiFactory>
         var client = await _factory.NewUserAsync();
         var keep = (await client.PostJson("/api/template-folders", new { name = "Keep" }, 201)).GetProperty("id").GetString();
         var drop = (await client.PostJson("/api/template-folders", new { name = "Drop" }, 201)).GetProperty("id").GetString();
+        await client.PostJson("/api/template-folders", new { name = "   " }, 422);
+        Assert.Equal(422, (int)(await client.PutAsJsonAsync($"/api/template-folders/{drop}", new { name = "" })).StatusCode);
         var kept = await CreateTemplate(client, "Kept", keep);
         var dropped = await CreateTemplate(client, "Dropped", drop);
 
@@ -68,6 +70,18 @@ public class TemplatesTests : IClassFixture<ApiFactory>
         var bulk = await client.PostJson("/api/Templates/bulk-delete", new { ids = new[] { a, foreign, "not-a-guid", a } });
         Assert.Equal(1, bulk.GetProperty("deleted").GetInt32());
         Assert.Equal(200, (int)(await other.GetAsync($"/api/Templates/{foreign}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Body_and_form_values_that_do_not_bind_answer_422()
+    {
+        var client = await _factory.NewUserAsync();
+        var refused = await client.PostJson("/api/Templates", new { name = "x", folderId = "zzz" }, 422);
+        Assert.True(refused.GetProperty("errors").TryGetProperty("$.folderId", out _));
+
+        var form = new MultipartFormDataContent { { new ByteArrayContent([1]), "file", "goi.sfpkg" }, { new StringContent("not-a-guid"), "folderId" } };
+        Assert.Equal(422, (int)(await client.PostAsync("/api/Templates/import", form)).StatusCode);
+        Assert.Equal(0, (await client.GetJson("/api/Templates")).GetProperty("totalCount").GetInt32());
     }
 
     [Fact]

@@ -21,6 +21,6 @@ public class ZaloTests : IClassFixture<StandInFactory>
         var again = await client.PostJson("/api/auth/zalo", new { code = "code-123" });
         Assert.Equal(first.GetProperty("userId").GetString(), again.GetProperty("userId").GetString());
 
-        await client.PostJson("/api/auth/zalo", new { code = "" }, 401);
+        await client.PostJson("/api/auth/zalo", new { code = "" }, 422);
     }
 }

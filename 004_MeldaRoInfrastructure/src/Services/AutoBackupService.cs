@@ -6,7 +6,7 @@ namespace MeldaRo.Infrastructure.Services;
 
 /// <summary>
 /// Runs the auto-backup that the backup settings describe: while backups are enabled (offline
-/// mode) and AutoBackupEnabled is on, one CreateBackupNow every IntervalHours.
+/// mode) and AutoBackupEnabled is on, one CreateBackupNow IntervalHours after the newest backup.
 /// </summary>
 public sealed class AutoBackupService : BackgroundService
 {
@@ -26,17 +26,20 @@ public sealed class AutoBackupService : BackgroundService
         if (!_backupManager.IsEnabled) return;
         while (!stoppingToken.IsCancellationRequested)
         {
-            // The interval is read again each round, so a changed setting applies from the next one.
-            await Task.Delay(TimeSpan.FromHours(Math.Max(1, _settings.GetSettings().IntervalHours)), stoppingToken);
-            if (!_settings.GetSettings().AutoBackupEnabled) continue;
+            // The next backup falls due IntervalHours after the newest one, at once when there is
+            // none; settings and backups are read again every minute, so a change applies at once.
             try
             {
-                _backupManager.CreateBackupNow();
+                var settings = _settings.GetSettings();
+                var newest = _backupManager.ListBackups().Select(b => b.CreatedAt).DefaultIfEmpty(DateTime.MinValue).Max();
+                if (settings.AutoBackupEnabled && DateTime.Now >= newest.AddHours(Math.Max(1, settings.IntervalHours)))
+                    _backupManager.CreateBackupNow();
             }
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Auto-backup failed");
             }
+            await Task.Delay(TimeSpan.FromMinutes(1), stoppingToken);
         }
     }
 }

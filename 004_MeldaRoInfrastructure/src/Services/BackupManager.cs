@@ -290,10 +290,11 @@ public sealed class BackupManager : IBackupManager
                 var dst = Path.Combine(newDir, name);
                 if (File.Exists(dst))
                 {
-                    // On a name clash "-migrated" is added before the last extension, so
-                    // data-2024-03-05.db.gz becomes data-2024-03-05.db-migrated.gz.
-                    var stem = Path.GetFileNameWithoutExtension(name);
-                    var ext = Path.GetExtension(name);
+                    // On a name clash "-migrated" is added before the ".db" ending, so
+                    // data-2024-03-05.db.gz becomes data-2024-03-05-migrated.db.gz and is still
+                    // listed, deletable and rotated as a backup.
+                    var stem = name[..name.IndexOf(DbSuffix, StringComparison.Ordinal)];
+                    var ext = name[stem.Length..];
                     dst = Path.Combine(newDir, $"{stem}-migrated{ext}");
                     // If the "-migrated" name is also taken, the first 8 hex characters of a new
                     // GUID keep the name unique.

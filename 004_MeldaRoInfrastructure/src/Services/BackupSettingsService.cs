@@ -39,8 +39,12 @@ public sealed class BackupSettingsService : IBackupSettingsService
         lock (_lock) return _current;
     }
 
+    /// <summary>The interval and the retention are kept at least 1; a blank folder override is none.</summary>
     public void SaveSettings(BackupSettings settings)
     {
+        settings.IntervalHours = Math.Max(1, settings.IntervalHours);
+        settings.RetentionDays = Math.Max(1, settings.RetentionDays);
+        if (string.IsNullOrWhiteSpace(settings.BackupDirectoryOverride)) settings.BackupDirectoryOverride = null;
         lock (_lock)
         {
             Directory.CreateDirectory(_dataDir);

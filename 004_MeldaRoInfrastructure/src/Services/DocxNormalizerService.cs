@@ -63,8 +63,12 @@ public class DocxNormalizerService : IDocxNormalizerService
                 var fullText = string.Concat(runs.Select(r => string.Concat(r.Descendants<Text>().Select(t => t.Text))));
                 var normalizedFull = Regex.Replace(fullText.Trim(), @"\s+", " ");
 
-                // 2. Check if any mapping overlaps with this paragraph
-                var activeMappings = sortedMappings.Where(m => NormalizeForComparison(normalizedFull).Contains(NormalizeForComparison(m.Oldraw))).ToList();
+                // 2. Check if any mapping overlaps with this paragraph. A blank of underscores
+                // compares as empty text, which every paragraph contains, so it matches only as
+                // written.
+                var activeMappings = sortedMappings.Where(m => NormalizeForComparison(m.Oldraw) is { Length: > 0 } compared
+                    ? NormalizeForComparison(normalizedFull).Contains(compared)
+                    : fullText.Contains(m.Oldraw, System.StringComparison.Ordinal)).ToList();
                 if (activeMappings.Count == 0)
                     continue;
 

@@ -9,7 +9,7 @@ namespace MeldaRo.Infrastructure.Services;
 
 /// <summary>
 /// The bulk-create workbook: a first sheet with DocumentName and one column per non-repeater field
-/// key (a document a row), and one sheet per repeater, named by its key, whose items carry the
+/// key (a document a row), and one sheet per repeater, named by its key (cut to Excel's 31 characters), whose items carry the
 /// first sheet's row number in a Row column.
 /// </summary>
 public class ExcelService : IExcelService
@@ -32,7 +32,7 @@ public class ExcelService : IExcelService
 
         foreach (var field in fields.Where(IsRepeater))
         {
-            var sheet = workbook.Worksheets.Add(field.FieldKey);
+            var sheet = workbook.Worksheets.Add(SheetName(field));
             sheet.Cell(1, 1).Value = RowColumn;
             column = 2;
             foreach (var key in RepeaterSchemaReconciler.GetActiveColumnKeys(field.RepeaterColumnsJson))
@@ -59,7 +59,7 @@ public class ExcelService : IExcelService
         var items = new Dictionary<string, ILookup<int, Dictionary<string, string>>>(StringComparer.OrdinalIgnoreCase);
         foreach (var field in fields.Where(IsRepeater))
         {
-            if (!workbook.Worksheets.TryGetWorksheet(field.FieldKey, out var sheet)) continue;
+            if (!workbook.Worksheets.TryGetWorksheet(SheetName(field), out var sheet)) continue;
             items[field.FieldKey] = ReadRows(sheet, RowColumn).ToLookup(
                 r => int.TryParse(r.Values[RowColumn], NumberStyles.None, CultureInfo.InvariantCulture, out var n)
                     ? n : throw new InvalidDataException($"Sheet '{sheet.Name}' row {r.Number}: Row is not a row number."),
@@ -68,7 +68,7 @@ public class ExcelService : IExcelService
 
         return rows.Select(r =>
         {
-            var record = new ParsedBulkRecord { DocumentName = r.Values[NameColumn] };
+            var record = new ParsedBulkRecord { DocumentName = r.Values[NameColumn], RowNumber = r.Number };
             foreach (var (key, value) in r.Values.Where(v => v.Key != NameColumn))
                 record.Scalars[key] = value;
             foreach (var (key, byRow) in items)
@@ -102,6 +102,8 @@ public class ExcelService : IExcelService
     private static string Text(IXLCell cell) => cell.Value.IsDateTime
         ? cell.Value.GetDateTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
         : cell.Value.ToString(CultureInfo.InvariantCulture).Trim();
+
+    private static string SheetName(TemplateField field) => field.FieldKey.Length > 31 ? field.FieldKey[..31] : field.FieldKey;
 
     private static bool IsRepeater(TemplateField field) => field.IsRepeatable || field.FieldType == FieldType.Repeater;
 }

@@ -12,6 +12,9 @@ public sealed class ParsedBulkRecord
     /// </summary>
     public string DocumentName { get; init; } = string.Empty;
 
+    /// <summary>The record's own row number in the sheet (the header is row 1).</summary>
+    public int RowNumber { get; init; }
+
     /// <summary>
     /// Flat key -> cell-text for every scalar column. Keys match the template's
     /// FieldKey for scalar fields (e.g. "ten_hop_dong").

@@ -27,7 +27,7 @@ public class AddTemplateFieldHandler : IRequestHandler<AddTemplateFieldCommand, 
         if (pkg.UserId != request.UserId)
             throw new NotFoundException(nameof(TemplatePackage), request.TemplatePackageId);
 
-        if (pkg.TemplateFields.Any(f => f.FieldKey == request.FieldKey))
+        if (pkg.TemplateFields.Any(f => string.Equals(f.FieldKey, request.FieldKey, StringComparison.OrdinalIgnoreCase)))
             throw new DomainException($"Field key '{request.FieldKey}' already exists in this template.");
 
         var field = new TemplateField

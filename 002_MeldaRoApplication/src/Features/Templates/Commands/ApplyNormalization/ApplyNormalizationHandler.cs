@@ -71,9 +71,14 @@ namespace MeldaRo.Application.Features.Templates.Commands.ApplyNormalization
             if (!File.Exists(fullPath))
                 throw new NotFoundException("TemplateFile", command.FileId);
 
-            // 3. Build mappings from command
+            // 3. Build mappings from command. Each marker carries the key of the field that step 6
+            // links: an existing field matched loosely, else the first mapping with that code.
+            var keysByNorm = template.TemplateFields
+                .ToDictionary(f => NormalizeForComparison(f.FieldKey), f => f.FieldKey, StringComparer.Ordinal);
+            foreach (var mapping in command.Mappings)
+                keysByNorm.TryAdd(NormalizeForComparison(mapping.FieldCode), mapping.FieldCode);
             var mappings = command.Mappings
-                .Select(m => (m.OriginalText, m.FieldCode))
+                .Select(m => (m.OriginalText, keysByNorm[NormalizeForComparison(m.FieldCode)]))
                 .ToList()
                 .AsReadOnly();
 

@@ -63,7 +63,7 @@ public class BulkCreateDocumentsHandler : IRequestHandler<BulkCreateDocumentsCom
         for (var i = 0; i < records.Count; i++)
         {
             var record = records[i];
-            var rowNumber = i + 2; // Excel rows start at 1, header on row 1
+            var rowNumber = record.RowNumber;
 
             try
             {

@@ -72,21 +72,13 @@ public class ReplaceTemplateFileHandler : IRequestHandler<ReplaceTemplateFileCom
         if (!fullPath.StartsWith(Path.GetFullPath(webRoot), StringComparison.OrdinalIgnoreCase))
             throw new NotFoundException(nameof(Domain.Entities.TemplateFile), request.FileId);
 
-        // FileMode.Create truncates the existing file, so the stored reference stays the same.
+        // The upload is checked before the stored file is touched, so a refused file leaves the old
+        // one as it was. A converted .doc or .rtf is written as docx to the same path, so the stored
+        // reference stays the same and later reads always see docx bytes.
+        using var buffer = new MemoryStream();
         await using (var stream = request.FileStream)
-        await using (var fs = new FileStream(fullPath, FileMode.Create, FileAccess.Write))
-        {
-            await request.FileStream.CopyToAsync(fs, cancellationToken);
-        }
-
-        // A converted .doc or .rtf is written back to the same path, so later reads always see
-        // docx bytes.
-        var diskBytes = await File.ReadAllBytesAsync(fullPath, cancellationToken);
-        var normalized = _docNormalizer.EnsureDocx(diskBytes);
-        if (normalized.WasConverted)
-        {
-            await File.WriteAllBytesAsync(fullPath, normalized.DocxBytes, cancellationToken);
-        }
+            await stream.CopyToAsync(buffer, cancellationToken);
+        await File.WriteAllBytesAsync(fullPath, _docNormalizer.EnsureDocx(buffer.ToArray()).DocxBytes, cancellationToken);
 
         file.OriginalName = request.FileName;
 

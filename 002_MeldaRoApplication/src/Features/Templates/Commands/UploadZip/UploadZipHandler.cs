@@ -5,6 +5,8 @@ using MeldaRo.Application.Common.Exceptions;
 using MeldaRo.Application.DTOs.Templates;
 using MeldaRo.Application.Features.Templates.Commands.UploadTemplateFile;
 using MeldaRo.Application.Templates;
+using MeldaRo.Domain.Entities;
+using MeldaRo.Domain.Interfaces;
 using MeldaRo.Domain.Interfaces.Services;
 
 namespace MeldaRo.Application.Features.Templates.Commands.UploadZip;
@@ -17,15 +19,22 @@ public class UploadZipHandler : IRequestHandler<UploadZipCommand, List<TemplateF
 {
     private readonly ISender _sender;
     private readonly IStorageSettingsService _storageSettings;
+    private readonly IUnitOfWork _unitOfWork;
 
-    public UploadZipHandler(ISender sender, IStorageSettingsService storageSettings)
+    public UploadZipHandler(ISender sender, IStorageSettingsService storageSettings, IUnitOfWork unitOfWork)
     {
         _sender = sender;
         _storageSettings = storageSettings;
+        _unitOfWork = unitOfWork;
     }
 
     public async Task<List<TemplateFileDto>> Handle(UploadZipCommand request, CancellationToken cancellationToken)
     {
+        // Checked first, so an unknown or foreign template is 404 whatever the zip holds.
+        var template = await _unitOfWork.Templates.GetByIdAsync(request.TemplateId, cancellationToken);
+        if (template is null || template.UserId != request.UserId)
+            throw new NotFoundException(nameof(TemplatePackage), request.TemplateId);
+
         var limits = _storageSettings.GetCurrent();
         using var buffer = new MemoryStream();
         await using (var upload = request.FileStream)
