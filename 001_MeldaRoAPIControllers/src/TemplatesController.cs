@@ -377,8 +377,7 @@ public class TemplatesController : BaseApiController
     /// Thay thế nội dung file .docx đã upload.
     /// </summary>
     [HttpPost("{id:guid}/files/{fileId:guid}/replace")]
-    // The handler's own limit decides: up to the 500 MB the storage settings allow, and the form's
-    // own headers.
+    // The same request limits as UploadFile.
     [RequestSizeLimit(524_388_000)]
     [RequestFormLimits(MultipartBodyLengthLimit = 524_388_000)]
     [ProducesResponseType(typeof(Application.DTOs.Templates.TemplateFileDto), 200)]

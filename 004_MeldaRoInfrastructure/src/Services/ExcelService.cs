@@ -9,8 +9,8 @@ namespace MeldaRo.Infrastructure.Services;
 
 /// <summary>
 /// The bulk-create workbook: a first sheet with DocumentName and one column per non-repeater field
-/// key (a document a row), and one sheet per repeater, named by its key (cut to Excel's 31 characters), whose items carry the
-/// first sheet's row number in a Row column.
+/// key (a document a row), and one sheet per repeater, named by its key (cut to Excel's 31
+/// characters), whose items carry the first sheet's row number in a Row column.
 /// </summary>
 public class ExcelService : IExcelService
 {
