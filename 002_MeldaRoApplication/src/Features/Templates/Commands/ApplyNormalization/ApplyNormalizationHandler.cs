@@ -73,10 +73,10 @@ namespace MeldaRo.Application.Features.Templates.Commands.ApplyNormalization
 
             // 3. Build mappings from command. Each marker carries the key of the field that step 6
             // links: an existing field matched loosely, else the first mapping with that code.
-            var keysByNorm = template.TemplateFields
-                .ToDictionary(f => NormalizeForComparison(f.FieldKey), f => f.FieldKey, StringComparer.Ordinal);
-            foreach (var mapping in command.Mappings)
-                keysByNorm.TryAdd(NormalizeForComparison(mapping.FieldCode), mapping.FieldCode);
+            var existingFieldsByNorm = template.TemplateFields
+                .ToDictionary(f => NormalizeForComparison(f.FieldKey), StringComparer.Ordinal);
+            var keysByNorm = command.Mappings.GroupBy(m => NormalizeForComparison(m.FieldCode)).ToDictionary(
+                g => g.Key, g => existingFieldsByNorm.TryGetValue(g.Key, out var f) ? f.FieldKey : g.First().FieldCode);
             var mappings = command.Mappings
                 .Select(m => (m.OriginalText, keysByNorm[NormalizeForComparison(m.FieldCode)]))
                 .ToList()
@@ -125,9 +125,6 @@ namespace MeldaRo.Application.Features.Templates.Commands.ApplyNormalization
             // 6. Upsert TemplateFields and TemplateFileFields
             var existingFileFields = await _unitOfWork.Templates.GetFileFieldsAsync(command.FileId, cancellationToken);
             var existingFieldIds = existingFileFields.Select(ff => ff.TemplateFieldId).ToHashSet();
-
-            var existingFieldsByNorm = template.TemplateFields
-                .ToDictionary(f => NormalizeForComparison(f.FieldKey), StringComparer.Ordinal);
 
             int fieldsCreated = 0;
             int fieldsExisting = 0;
