@@ -4,6 +4,8 @@ using System.Text.Json;
 using ClosedXML.Excel;
 using MeldaRo.Application.Common.Interfaces;
 using MeldaRo.Domain.Entities;
+using MeldaRo.Domain.Enums;
+using MeldaRo.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -127,6 +129,15 @@ public class DocumentsTests : IClassFixture<ApiFactory>
         await Export(client, id, new { scope = "Selected", fileIds = new[] { annex } });
         Assert.Equal(annex, Assert.Single(await Outputs(client, id), o => o.GetProperty("exportVersion").GetInt32() == 3)
             .GetProperty("templateFileId").GetString());
+
+        var annexRef = (await client.GetJson($"/api/Templates/{template}/files")).EnumerateArray()
+            .Single(f => f.GetProperty("id").GetString() == annex).GetProperty("serverFileRef").GetString()!;
+        await File.WriteAllTextAsync(Path.Combine(_factory.WebRoot, annexRef), "not a docx");
+        Assert.Equal(500, (int)(await Export(client, id)).StatusCode);
+        using var scope = _factory.Services.CreateScope();
+        var job = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Jobs
+            .Where(j => j.ReferenceId == Guid.Parse(id)).AsEnumerable().MaxBy(j => j.CreatedAt)!;
+        Assert.Equal(JobStatus.Failed, job.Status);
     }
 
     [Fact]

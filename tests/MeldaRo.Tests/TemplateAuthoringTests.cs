@@ -117,6 +117,9 @@ public class TemplateAuthoringTests : IClassFixture<ApiFactory>
         Assert.Equal("Tên doanh nghiệp: ABC\nNgười đại diện: {nguoi_dai_dien}", TestDocs.Text(bytes));
         using (var doc = WordprocessingDocument.Open(new MemoryStream(bytes), false))
             Assert.NotNull(doc.MainDocumentPart!.Document.Descendants<Run>().Single(r => r.InnerText == "ABC").RunProperties?.Bold);
+        var doubleClick = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => client.PostAsJsonAsync($"{url}/format-text",
+            new { paragraphIndex = 0, charOffset = 18, length = 3, selectedText = "ABC", textColor = "#FF0000" })));
+        Assert.All(doubleClick, r => Assert.Equal(200, (int)r.StatusCode));
 
         await client.PostJson($"/api/Templates/{id}/fields", new { fieldKey = "dai_dien", defaultLabel = "Đại diện", fieldType = 0 }, 201);
         var relinked = await client.PostJson($"/api/Templates/{id}/relink-marker", new { oldKey = "nguoi_dai_dien", newKey = "dai_dien", fileId = file });

@@ -95,7 +95,7 @@ internal sealed class TemplateSnapshotService : ITemplateSnapshotService
 
             // Writing to a sibling temp file and then moving it over the target means a failed
             // write leaves the existing file intact.
-            var tempPath = physicalPath + ".tmp";
+            var tempPath = $"{physicalPath}.{Guid.NewGuid():N}.tmp";
             try
             {
                 await File.WriteAllBytesAsync(tempPath, fileSnap.Bytes, ct);

@@ -121,108 +121,120 @@ public class ExportDocumentHandler(
         await unitOfWork.Jobs.CreateAsync(job, cancellationToken);
         await unitOfWork.SaveChangesAsync(cancellationToken);
 
-        var webRoot = webRootProvider.WebRootPath;
-        var outputSubDir = storageSettings.Value.OutputDirectory;
-        var outputDir = Path.Combine(webRoot, outputSubDir, request.DocumentId.ToString());
-        // This is a no-op when the directory already exists.
-        Directory.CreateDirectory(outputDir);
-
-        // Version the export filenames from the document's output history, so a re-export
-        // writes a NEW file instead of overwriting the previous one. Outputs without a
-        // prior history start from 1.
-        var priorOutputs = await unitOfWork.Documents.GetOutputsAsync(request.DocumentId, cancellationToken);
-        // Version is one more than the highest version among outputs for the files being exported
-        // and merged outputs (which have no TemplateFileId). For example, prior versions 1 and 3
-        // give 4.
-        var exportVersion = priorOutputs
-            .Where(o => !o.TemplateFileId.HasValue || files.Any(f => f.Id == o.TemplateFileId))
-            .Select(o => o.ExportVersion)
-            .DefaultIfEmpty(0)
-            .Max() + 1;
-
-        // A merge request with zero or one file takes the per-file path.
-        if (request.MergeIntoOne && files.Count > 1)
+        // A failure from here on is recorded on the job before it is rethrown.
+        try
         {
-            // ---- MERGED: concatenate all selected template files into one .docx (and
-            // optionally convert the combined result to PDF). ----
-            var mergedParts = new List<byte[]>();
-            foreach (var f in files)
+            var webRoot = webRootProvider.WebRootPath;
+            var outputSubDir = storageSettings.Value.OutputDirectory;
+            var outputDir = Path.Combine(webRoot, outputSubDir, request.DocumentId.ToString());
+            // This is a no-op when the directory already exists.
+            Directory.CreateDirectory(outputDir);
+
+            // Version the export filenames from the document's output history, so a re-export
+            // writes a NEW file instead of overwriting the previous one. Outputs without a
+            // prior history start from 1.
+            var priorOutputs = await unitOfWork.Documents.GetOutputsAsync(request.DocumentId, cancellationToken);
+            // Version is one more than the highest version among outputs for the files being exported
+            // and merged outputs (which have no TemplateFileId). For example, prior versions 1 and 3
+            // give 4.
+            var exportVersion = priorOutputs
+                .Where(o => !o.TemplateFileId.HasValue || files.Any(f => f.Id == o.TemplateFileId))
+                .Select(o => o.ExportVersion)
+                .DefaultIfEmpty(0)
+                .Max() + 1;
+
+            // A merge request with zero or one file takes the per-file path.
+            if (request.MergeIntoOne && files.Count > 1)
             {
-                if (string.IsNullOrEmpty(f.ServerFileRef)) continue;
-                // The leading '/' is trimmed because Path.Combine drops webRoot when the second
-                // part is rooted.
-                var templatePath = Path.Combine(webRoot, f.ServerFileRef.TrimStart('/'));
-                // Files that are missing on disk or have no reference are skipped silently. The
-                // job still ends as Success, even with no output.
-                if (!File.Exists(templatePath)) continue;
-                await using var templateStream = new FileStream(templatePath, FileMode.Open, FileAccess.Read);
-                mergedParts.Add(mergeService.Merge(templateStream, fieldValues));
-            }
-
-            // If no part could be rendered, no output is recorded.
-            if (mergedParts.Count > 0)
-            {
-                var combined = mergeService.CombineDocuments(mergedParts);
-                var shouldPdf = request.Format == ExportFormat.Pdf;
-                // Conversion runs once, on the combined document.
-                if (shouldPdf) combined = mergeService.ConvertToPdf(combined);
-                var ext = shouldPdf ? "pdf" : "docx";
-
-                var outFileName = $"merged_{exportVersion}.{ext}";
-                var outPath = Path.Combine(outputDir, outFileName);
-                // The stored reference always uses '/', whatever the platform's separator is.
-                var relativeOutputPath = Path.Combine(outputSubDir, request.DocumentId.ToString(), outFileName).Replace('\\', '/');
-                await File.WriteAllBytesAsync(outPath, combined, cancellationToken);
-
-                var output = new DocumentOutput
+                // ---- MERGED: concatenate all selected template files into one .docx (and
+                // optionally convert the combined result to PDF). ----
+                var mergedParts = new List<byte[]>();
+                foreach (var f in files)
                 {
-                    DocumentPackageId = request.DocumentId,
-                    TemplateFileId = null, // merged output isn't tied to a single file
-                    OutputName = $"{document.Name}_merged.{ext}",
-                    OutputFileRef = relativeOutputPath,
-                    ExportVersion = exportVersion,
-                };
-                // This is persisted by the SaveChangesAsync after the loop, together with the job
-                // status.
-                await unitOfWork.Documents.AddOutputAsync(output, cancellationToken);
+                    if (string.IsNullOrEmpty(f.ServerFileRef)) continue;
+                    // The leading '/' is trimmed because Path.Combine drops webRoot when the second
+                    // part is rooted.
+                    var templatePath = Path.Combine(webRoot, f.ServerFileRef.TrimStart('/'));
+                    // Files that are missing on disk or have no reference are skipped silently. The
+                    // job still ends as Success, even with no output.
+                    if (!File.Exists(templatePath)) continue;
+                    await using var templateStream = new FileStream(templatePath, FileMode.Open, FileAccess.Read);
+                    mergedParts.Add(mergeService.Merge(templateStream, fieldValues));
+                }
+
+                // If no part could be rendered, no output is recorded.
+                if (mergedParts.Count > 0)
+                {
+                    var combined = mergeService.CombineDocuments(mergedParts);
+                    var shouldPdf = request.Format == ExportFormat.Pdf;
+                    // Conversion runs once, on the combined document.
+                    if (shouldPdf) combined = mergeService.ConvertToPdf(combined);
+                    var ext = shouldPdf ? "pdf" : "docx";
+
+                    var outFileName = $"merged_{exportVersion}.{ext}";
+                    var outPath = Path.Combine(outputDir, outFileName);
+                    // The stored reference always uses '/', whatever the platform's separator is.
+                    var relativeOutputPath = Path.Combine(outputSubDir, request.DocumentId.ToString(), outFileName).Replace('\\', '/');
+                    await File.WriteAllBytesAsync(outPath, combined, cancellationToken);
+
+                    var output = new DocumentOutput
+                    {
+                        DocumentPackageId = request.DocumentId,
+                        TemplateFileId = null, // merged output isn't tied to a single file
+                        OutputName = $"{document.Name}_merged.{ext}",
+                        OutputFileRef = relativeOutputPath,
+                        ExportVersion = exportVersion,
+                    };
+                    // This is persisted by the SaveChangesAsync after the loop, together with the job
+                    // status.
+                    await unitOfWork.Documents.AddOutputAsync(output, cancellationToken);
+                }
+            }
+            else
+            {
+                // ---- PER-FILE (default): render each selected template separately. ----
+                foreach (var file in files)
+                {
+                    if (string.IsNullOrEmpty(file.ServerFileRef)) continue;
+                    var templatePath = Path.Combine(webRoot, file.ServerFileRef.TrimStart('/'));
+                    if (!File.Exists(templatePath)) continue;
+
+                    await using var templateStream = new FileStream(templatePath, FileMode.Open, FileAccess.Read);
+                    var merged = mergeService.Merge(templateStream, fieldValues);
+
+                    var shouldPdf = request.Format == ExportFormat.Pdf;
+                    if (shouldPdf)
+                        merged = mergeService.ConvertToPdf(merged);
+                    var ext = shouldPdf ? "pdf" : "docx";
+
+                    // The file id and version together keep re-exports of the same template from
+                    // overwriting earlier files.
+                    var outFileName = $"{file.Id}_{exportVersion}.{ext}";
+                    var outPath = Path.Combine(outputDir, outFileName);
+                    var relativeOutputPath = Path.Combine(outputSubDir, request.DocumentId.ToString(), outFileName).Replace('\\', '/');
+                    await File.WriteAllBytesAsync(outPath, merged, cancellationToken);
+
+                    // The template's own extension is dropped, and ext reflects the output format.
+                    var baseName = Path.GetFileNameWithoutExtension(file.OriginalName);
+                    var output = new DocumentOutput
+                    {
+                        DocumentPackageId = request.DocumentId,
+                        TemplateFileId = file.Id,
+                        OutputName = $"{document.Name}_{baseName}.{ext}",
+                        OutputFileRef = relativeOutputPath,
+                        ExportVersion = exportVersion,
+                    };
+                    await unitOfWork.Documents.AddOutputAsync(output, cancellationToken);
+                }
             }
         }
-        else
+        catch (Exception ex)
         {
-            // ---- PER-FILE (default): render each selected template separately. ----
-            foreach (var file in files)
-            {
-                if (string.IsNullOrEmpty(file.ServerFileRef)) continue;
-                var templatePath = Path.Combine(webRoot, file.ServerFileRef.TrimStart('/'));
-                if (!File.Exists(templatePath)) continue;
-
-                await using var templateStream = new FileStream(templatePath, FileMode.Open, FileAccess.Read);
-                var merged = mergeService.Merge(templateStream, fieldValues);
-
-                var shouldPdf = request.Format == ExportFormat.Pdf;
-                if (shouldPdf)
-                    merged = mergeService.ConvertToPdf(merged);
-                var ext = shouldPdf ? "pdf" : "docx";
-
-                // The file id and version together keep re-exports of the same template from
-                // overwriting earlier files.
-                var outFileName = $"{file.Id}_{exportVersion}.{ext}";
-                var outPath = Path.Combine(outputDir, outFileName);
-                var relativeOutputPath = Path.Combine(outputSubDir, request.DocumentId.ToString(), outFileName).Replace('\\', '/');
-                await File.WriteAllBytesAsync(outPath, merged, cancellationToken);
-
-                // The template's own extension is dropped, and ext reflects the output format.
-                var baseName = Path.GetFileNameWithoutExtension(file.OriginalName);
-                var output = new DocumentOutput
-                {
-                    DocumentPackageId = request.DocumentId,
-                    TemplateFileId = file.Id,
-                    OutputName = $"{document.Name}_{baseName}.{ext}",
-                    OutputFileRef = relativeOutputPath,
-                    ExportVersion = exportVersion,
-                };
-                await unitOfWork.Documents.AddOutputAsync(output, cancellationToken);
-            }
+            job.Status = JobStatus.Failed;
+            job.ErrorMessage = ex.Message;
+            await unitOfWork.Jobs.UpdateAsync(job, CancellationToken.None);
+            await unitOfWork.SaveChangesAsync(CancellationToken.None);
+            throw;
         }
 
         // Outputs and the Completed status are committed in the same save.

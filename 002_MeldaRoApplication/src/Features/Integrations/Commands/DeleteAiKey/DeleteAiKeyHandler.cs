@@ -26,7 +26,7 @@ public class DeleteAiKeyHandler : IRequestHandler<DeleteAiKeyCommand>
     public async Task Handle(DeleteAiKeyCommand request, CancellationToken cancellationToken)
     {
         // 1. Resolve provider enum
-        if (!Enum.TryParse<AiProvider>(request.Provider, ignoreCase: true, out var provider))
+        if (!Enum.TryParse<AiProvider>(request.Provider, ignoreCase: true, out var provider) || !Enum.IsDefined(provider))
             throw new Common.Exceptions.ValidationException([
                 new FluentValidation.Results.ValidationFailure(
                     nameof(request.Provider),

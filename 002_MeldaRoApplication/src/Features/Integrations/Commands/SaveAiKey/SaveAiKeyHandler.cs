@@ -30,7 +30,7 @@ public class SaveAiKeyHandler : IRequestHandler<SaveAiKeyCommand>
     public async Task Handle(SaveAiKeyCommand request, CancellationToken cancellationToken)
     {
         // 1. Resolve provider enum — empty/invalid throws ValidationException
-        if (!Enum.TryParse<AiProvider>(request.Provider, ignoreCase: true, out var provider))
+        if (!Enum.TryParse<AiProvider>(request.Provider, ignoreCase: true, out var provider) || !Enum.IsDefined(provider))
             throw new ValidationException([
                 new FluentValidation.Results.ValidationFailure(
                     nameof(request.Provider),

@@ -18,6 +18,9 @@ public class GetSyncChangesHandler : IRequestHandler<GetSyncChangesQuery, SyncCh
 
     public async Task<SyncChangesDto> Handle(GetSyncChangesQuery request, CancellationToken cancellationToken)
     {
+        // Taken before the queries, so a change saved while they run falls after it and comes
+        // with the next sync.
+        var serverTime = DateTime.UtcNow;
         var templateEntities = await _unitOfWork.Templates.GetUpdatedSinceAsync(request.UserId, request.Since, cancellationToken);
         var documentEntities = await _unitOfWork.Documents.GetUpdatedSinceAsync(request.UserId, request.Since, cancellationToken);
 
@@ -26,7 +29,7 @@ public class GetSyncChangesHandler : IRequestHandler<GetSyncChangesQuery, SyncCh
 
         return new SyncChangesDto
         {
-            ServerTime = DateTime.UtcNow,
+            ServerTime = serverTime,
             Templates = templateDtos,
             Documents = documentDtos
         };

@@ -106,9 +106,9 @@ public class ApplyFormattingHandler : IRequestHandler<ApplyFormattingCommand>
         //    is atomic on the same volume, so a concurrent reader either sees the pre-format
         //    file or the post-format file — never partial bytes. The UpdateCommand snapshot
         //    pattern in DD#6 restores the metadata half; this `.tmp` swap restores the bytes half.
-        var tempPath = physicalPath + ".tmp";
-        // The temp name is the target path plus ".tmp", e.g. "form.docx" becomes "form.docx.tmp";
-        // FileMode.Create overwrites any file already at that path.
+        var tempPath = $"{physicalPath}.{Guid.NewGuid():N}.tmp";
+        // The temp name is the target path plus a fresh id and ".tmp", e.g. "form.docx" becomes
+        // "form.docx.{id}.tmp", so two requests for one file never write to the same temp file.
         try
         {
             // Both streams are disposed at the end of this using block, before the Move: a handle

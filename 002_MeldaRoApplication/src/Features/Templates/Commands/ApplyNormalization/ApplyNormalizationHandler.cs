@@ -102,7 +102,7 @@ namespace MeldaRo.Application.Features.Templates.Commands.ApplyNormalization
             {
                 // The bytes go to a sibling temp file first, so a failed write never leaves the
                 // original DOCX half-written.
-                var tempPath = fullPath + ".tmp";
+                var tempPath = $"{fullPath}.{Guid.NewGuid():N}.tmp";
                 try
                 {
                     await File.WriteAllBytesAsync(tempPath, modifiedBytes, cancellationToken);

@@ -78,7 +78,7 @@ public class CreateRepeaterFromTableHandler : IRequestHandler<CreateRepeaterFrom
 
         // The rewrite goes to a sibling temp file that replaces the original only on success; a
         // table the rewriter refuses throws its DomainException and leaves the file as it was.
-        var tempPath = physicalPath + ".tmp";
+        var tempPath = $"{physicalPath}.{Guid.NewGuid():N}.tmp";
         try
         {
             await using (var inStream = new FileStream(physicalPath, FileMode.Open, FileAccess.Read, FileShare.Read))

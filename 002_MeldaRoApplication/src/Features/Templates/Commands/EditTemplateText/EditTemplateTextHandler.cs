@@ -65,7 +65,7 @@ public class EditTemplateTextHandler : IRequestHandler<EditTemplateTextCommand>
 
         // The rewrite goes to a sibling .tmp file, so the original stays intact until the rewrite
         // completes.
-        var tempPath = physicalPath + ".tmp";
+        var tempPath = $"{physicalPath}.{Guid.NewGuid():N}.tmp";
         try
         {
             // Both streams are closed before File.Move runs, so the temp file is no longer open

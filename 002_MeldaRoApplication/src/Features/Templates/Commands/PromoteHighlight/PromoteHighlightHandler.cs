@@ -119,7 +119,7 @@ public class PromoteHighlightHandler : IRequestHandler<PromoteHighlightCommand, 
         // Write the marker into a sibling temp file, then move it over the original.
         // An interrupted or failing rewrite can never leave the stored document
         // half-written.
-        var tempPath = physicalPath + ".tmp";
+        var tempPath = $"{physicalPath}.{Guid.NewGuid():N}.tmp";
         try
         {
             await using (var inStream = new FileStream(physicalPath, FileMode.Open, FileAccess.Read, FileShare.Read))
