@@ -97,7 +97,7 @@ public static class StandInEndpoints
         var blanks = FindBlanks(end >= from ? prompt[from..end] : prompt[from..]);
         return start.Groups[1].Value == "Document text"
             ? JsonSerializer.Serialize(blanks.Select(b => new { fieldKey = b.Key, label = b.Label, fieldType = b.Type, isRequired = false }), Json)
-            : JsonSerializer.Serialize(blanks.Select(b => new { originalText = b.Original, fieldCode = b.Key, label = b.Label, fieldType = b.Type, context = b.Line }), Json);
+            : JsonSerializer.Serialize(blanks.Select(b => new { originalText = b.Original, fieldCode = CamelCase(b.Key), label = b.Label, fieldType = b.Type, context = b.Line }), Json);
     }
 
     private record Found(string Original, string Key, string Label, string Type, string Line);
@@ -128,6 +128,10 @@ public static class StandInEndpoints
         }
         return found;
     }
+
+    // The camelCase code the placeholder-detection prompt asks for: "ho_va_ten" → "hoVaTen".
+    private static string CamelCase(string snakeKey) =>
+        string.Concat(snakeKey.Split('_').Select((w, i) => i == 0 ? w : char.ToUpperInvariant(w[0]) + w[1..]));
 
     // snake_case without diacritics: "Họ và tên" → "ho_va_ten", "Địa chỉ" → "dia_chi".
     private static string SnakeCase(string label)

@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text;
+using Microsoft.Data.Sqlite;
 
 namespace MeldaRo.Tests;
 
@@ -18,7 +19,11 @@ public class BackupsTests : IClassFixture<ApiFactory>
     [Fact]
     public async Task Backups_are_created_listed_deleted_and_their_settings_kept()
     {
+        // A reader holding the database open keeps the sign-up in the write-ahead log.
+        using var reader = new SqliteConnection($"Data Source={Path.Combine(_factory.DataDir, "data.db")};Pooling=False");
         var client = await _factory.NewUserAsync("backup-owner@test.local");
+        reader.Open();
+        new SqliteCommand("SELECT count(*) FROM Users", reader).ExecuteScalar();
         var backupDir = Path.Combine(_factory.DataDir, "backups");
         Assert.Equal(backupDir, (await client.GetJson("/api/backups")).GetProperty("directory").GetString());
 

@@ -2,6 +2,8 @@ using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text.Json;
 using ClosedXML.Excel;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using MeldaRo.Application.Common.Interfaces;
 using MeldaRo.Domain.Entities;
 using MeldaRo.Domain.Enums;
@@ -114,7 +116,8 @@ public class DocumentsTests : IClassFixture<ApiFactory>
     {
         var client = await _factory.NewUserAsync();
         var (template, _) = await ContractTemplate(client);
-        var annex = await TestDocs.Upload(client, template, "Phụ lục của {ho_ten}");
+        var annex = await TestDocs.Upload(client, template, TestDocs.Docx(new Body(new Paragraph(
+            TestDocs.Run("Phụ lục của "), TestDocs.Run("Bên A", new Bold()), TestDocs.Run(" {ho_ten}")))));
         var id = await NewDocument(client, template);
 
         await Export(client, id, new { format = "Pdf" });
@@ -127,8 +130,11 @@ public class DocumentsTests : IClassFixture<ApiFactory>
         Assert.Equal(JsonValueKind.Null, merged.GetProperty("templateFileId").ValueKind);
 
         await Export(client, id, new { scope = "Selected", fileIds = new[] { annex } });
-        Assert.Equal(annex, Assert.Single(await Outputs(client, id), o => o.GetProperty("exportVersion").GetInt32() == 3)
-            .GetProperty("templateFileId").GetString());
+        var selected = Assert.Single(await Outputs(client, id), o => o.GetProperty("exportVersion").GetInt32() == 3);
+        Assert.Equal(annex, selected.GetProperty("templateFileId").GetString());
+        // ho_ten has no value: its marker stays and the runs around it keep their formatting.
+        using (var doc = WordprocessingDocument.Open(new MemoryStream(await OutputFile(client, selected)), false))
+            Assert.NotNull(doc.MainDocumentPart!.Document.Descendants<Run>().Single(r => r.InnerText == "Bên A").RunProperties?.Bold);
 
         var annexRef = (await client.GetJson($"/api/Templates/{template}/files")).EnumerateArray()
             .Single(f => f.GetProperty("id").GetString() == annex).GetProperty("serverFileRef").GetString()!;

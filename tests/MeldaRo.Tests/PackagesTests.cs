@@ -53,7 +53,9 @@ public class PackagesTests : IClassFixture<ApiFactory>
     public async Task A_folder_is_imported_into_another_folder()
     {
         var client = await _factory.NewUserAsync();
-        var folder = await Create(client, "/api/template-folders", new { name = "Hợp đồng" });
+        var parent = await Create(client, "/api/template-folders", new { name = "Gốc" });
+        var folder = await Create(client, "/api/template-folders", new { name = "Hợp đồng", parentId = parent });
+        await Create(client, "/api/template-folders", new { name = "Phụ lục", parentId = folder });
         var target = await Create(client, "/api/template-folders", new { name = "Đích" });
         foreach (var name in new[] { "A", "B" })
             await TestDocs.Upload(client, await Create(client, "/api/Templates", new { name, folderId = folder }), "{so_hd}");
@@ -64,6 +66,8 @@ public class PackagesTests : IClassFixture<ApiFactory>
         var copy = (await client.GetJson("/api/template-folders")).EnumerateArray()
             .Single(f => f.GetProperty("parentId").GetString() == target);
         Assert.Equal("Hợp đồng", copy.GetProperty("name").GetString());
+        Assert.Contains((await client.GetJson("/api/template-folders")).EnumerateArray(), f =>
+            f.GetProperty("name").GetString() == "Phụ lục" && f.GetProperty("parentId").GetString() == copy.GetProperty("id").GetString());
         var inCopy = (await Templates(client)).Where(t => t.GetProperty("folderId").GetString() == copy.GetProperty("id").GetString());
         Assert.Equal(["A", "B"], inCopy.Select(t => t.GetProperty("name").GetString()).Order());
     }

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 
@@ -126,6 +127,17 @@ public class TemplateAuthoringTests : IClassFixture<ApiFactory>
         Assert.True(relinked.GetProperty("oldFieldArchived").GetBoolean());
         Assert.Contains("{dai_dien}", TestDocs.Text(await Download(client, id, file)));
         Assert.Equal(["dai_dien"], await FieldKeys(client, id));
+
+        // A field nested in another's instruction goes with it; only the outer field's result stays.
+        static Run Char(FieldCharValues type) => new(new FieldChar { FieldCharType = type });
+        static Run Code(string code) => new(new FieldCode(code) { Space = SpaceProcessingModeValues.Preserve });
+        var fielded = await TestDocs.Upload(client, id, TestDocs.Docx(new Body(new Paragraph(
+            TestDocs.Run("Kính gửi: "), Char(FieldCharValues.Begin), Code(" IF "), Char(FieldCharValues.Begin), Code(" MERGEFIELD gioi_tinh "),
+            Char(FieldCharValues.Separate), TestDocs.Run("«gioi_tinh»"), Char(FieldCharValues.End), Code(" = \"nam\" \"Ông\" \"Bà\" "),
+            Char(FieldCharValues.Separate), TestDocs.Run("Ông"), Char(FieldCharValues.End)))));
+        await client.PostJson($"/api/Templates/{id}/files/{fielded}/edit-text",
+            new { paragraphIndex = 0, charOffset = 0, length = 8, selectedText = "Kính gửi", newText = "Kính thưa" }, 204);
+        Assert.Equal("Kính thưa: Ông", TestDocs.Text(await Download(client, id, fielded)));
     }
 
     [Fact]

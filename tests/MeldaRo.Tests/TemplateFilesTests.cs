@@ -1,6 +1,8 @@
 using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace MeldaRo.Tests;
 
@@ -44,6 +46,14 @@ public class TemplateFilesTests : IClassFixture<TemplateFilesFactory>
 
         var files = await client.GetJson($"/api/Templates/{id}/files");
         Assert.Equal(2, files.GetArrayLength());
+
+        // A highlighted label in a header table becomes a field and its marker.
+        var header = new Header(new Table(new TableRow(new TableCell(new Paragraph(
+            TestDocs.Run("Số: "), TestDocs.Run("123", new Highlight { Val = HighlightColorValues.Yellow }))))), new Paragraph());
+        var headed = await TestDocs.Upload(client, id, TestDocs.Docx(new Body(TestDocs.Paragraph("Hồ sơ")), header));
+        Assert.Contains("so", await FieldKeys(client, id));
+        using (var doc = WordprocessingDocument.Open(new MemoryStream(await client.GetByteArrayAsync($"/api/Templates/{id}/files/{headed}/download")), false))
+            Assert.Equal("Số: {so}", doc.MainDocumentPart!.HeaderParts.Single().Header.Descendants<Paragraph>().First().InnerText);
 
         var txt = await client.PostAsync($"/api/Templates/{id}/files/upload", TestDocs.Form("x"u8.ToArray(), "a.txt"));
         Assert.Equal(422, (int)txt.StatusCode);

@@ -133,9 +133,16 @@ public sealed class BackupManager : IBackupManager
             var tempGz = dest + ".tmp";
             try
             {
-                // The live database is copied first and compressed from the copy, so the gzip
-                // reads a fixed file rather than one still being written.
-                File.Copy(DataDbPath, tempSnapshot, overwrite: true);
+                // The live database is copied first, with SQLite's online backup so the copy also
+                // holds what is still in the write-ahead log, and compressed from the copy, so the
+                // gzip reads a fixed file rather than one still being written.
+                using (var live = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={DataDbPath};Pooling=False"))
+                using (var snapshot = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={tempSnapshot};Pooling=False"))
+                {
+                    live.Open();
+                    snapshot.Open();
+                    live.BackupDatabase(snapshot);
+                }
                 using (var src = File.OpenRead(tempSnapshot))
                 using (var outStream = File.Create(tempGz))
                 using (var gz = new GZipStream(outStream, CompressionLevel.Optimal, leaveOpen: false))

@@ -95,8 +95,8 @@ public class DocxMergeService : IDocxMergeService
             }
         }
 
-        // Header and footer parts are saved separately from the main document so their edits reach
-        // the stream before it is copied out.
+        // Header and footer parts are saved separately from the main document, and the package is
+        // closed before the stream is copied out, so every edit is in the returned bytes.
         doc.Save();
         foreach (var hp in mainPart.HeaderParts)
         {
@@ -106,6 +106,7 @@ public class DocxMergeService : IDocxMergeService
         {
             fp.Footer!.Save();
         }
+        doc.Dispose();
 
         return ms.ToArray();
     }
@@ -135,7 +136,7 @@ public class DocxMergeService : IDocxMergeService
                     var lines = FormatArrayLines(val) ?? [ValueToString(val)];
                     // In a numbered or bulleted paragraph with more than one line, the whole
                     // paragraph is cloned per line, so this group needs no further edits.
-                    if (TrySpreadHighlightedListItem(para, lines))
+                    if (TrySpreadHighlightedListItem(para, lines, runs.IndexOf(group[0])))
                     {
                         group.Clear(); groupText.Clear(); return;
                     }
@@ -180,11 +181,12 @@ public class DocxMergeService : IDocxMergeService
         para.ParagraphProperties?.NumberingProperties is not null;
 
     /// <summary>
-    /// Writes one line of value content into the first highlighted run group (placeholder style).
+    /// Writes one line of value content into the first highlighted run group (placeholder style)
+    /// that starts at or after the run at <paramref name="startRun"/>, the matched label's group.
     /// </summary>
-    private static void ApplyTextToFirstHighlightedGroup(Paragraph para, string line)
+    private static void ApplyTextToFirstHighlightedGroup(Paragraph para, string line, int startRun)
     {
-        var runs = para.Elements<Run>().ToList();
+        var runs = para.Elements<Run>().Skip(startRun).ToList();
         var inGroup = false;
         bool written = false;
         foreach (var run in runs)
@@ -217,7 +219,7 @@ public class DocxMergeService : IDocxMergeService
     /// tách thành nhiều đoạn cùng kiểu đánh số, giữ định dạng run gốc.
     /// </summary>
     /// <returns>True nếu đã tách được thành nhiều mục.</returns>
-    private static bool TrySpreadHighlightedListItem(Paragraph para, List<string> lines)
+    private static bool TrySpreadHighlightedListItem(Paragraph para, List<string> lines, int startRun)
     {
         // Spreading happens only for list paragraphs with at least two lines that are attached to
         // a parent. Otherwise the caller writes all lines into one run, separated by breaks.
@@ -228,12 +230,12 @@ public class DocxMergeService : IDocxMergeService
         // The template is cloned before the original is edited, so every later clone still holds
         // the placeholder text and its formatting.
         var template = (Paragraph)para.CloneNode(true)!;
-        ApplyTextToFirstHighlightedGroup(para, lines[0]);
+        ApplyTextToFirstHighlightedGroup(para, lines[0], startRun);
         OpenXmlElement insertAfter = para;
         for (var i = 1; i < lines.Count; i++)
         {
             var clone = (Paragraph)template.CloneNode(true)!;
-            ApplyTextToFirstHighlightedGroup(clone, lines[i]);
+            ApplyTextToFirstHighlightedGroup(clone, lines[i], startRun);
             // Clones are chained after the last inserted one, which keeps the lines in array
             // order.
             parent.InsertAfter(clone, insertAfter);
@@ -570,6 +572,8 @@ public class DocxMergeService : IDocxMergeService
             var rep = ReplacementForWithPrefix(prefix, val);
             return PadAroundMatch(allText, m, rep);
         });
+        // No marker had a value: the runs are left as they are, formatting included.
+        if (newText == allText) return;
 
         var firstRunText = runs.SelectMany(r => r.Descendants<Text>()).ToList();
         if (firstRunText.Count > 0)

@@ -132,8 +132,9 @@ public class DocxNormalizerService : IDocxNormalizerService
             }
 
             doc.Save();
-            // The document must be saved before the bytes are read, or the copy would not hold the
-            // edits.
+            // The document is saved and the package closed before the bytes are read, or the copy
+            // would not hold every edit.
+            doc.Dispose();
             return Task.FromResult((memoryStream.ToArray(), results));
         }
     }

@@ -477,9 +477,10 @@ public partial class DocxParserService : IDocxParserService
         {
             foreach (var para in root.Descendants<Paragraph>().ToList())
             {
-                // Table paragraphs are skipped here just as in ParseHighlightedFields, so every
-                // key written matches one that was reported.
-                if (para.Ancestors<Table>().Any()) continue; // table paragraphs are left untouched
+                // Body table paragraphs are skipped here just as in ParseHighlightedFields, and
+                // header and footer tables are rewritten, so every key written matches one that
+                // was reported.
+                if (root is Body && para.Ancestors<Table>().Any()) continue; // body table paragraphs are left untouched
                 RewriteParagraphLabels(para);
             }
         }

@@ -61,9 +61,10 @@ internal static class OpenXmlFieldUnlinker
     /// </summary>
     private static bool CollapseComplexFields(Paragraph paragraph)
     {
-        // A complex field's display runs are kept and everything else is removed; the state goes
-        // back to 0 at end, so several fields in a row are each collapsed.
-        var state = 0; // 0=none, 1=inside field (instrText), 2=after separate (display)
+        // A complex field's display runs are kept and everything else is removed; each open field
+        // has its own state, innermost on top, popped at its end, so several fields in a row and
+        // fields nested in another's instruction or display are each collapsed.
+        var states = new Stack<int>(); // 1=inside field (instrText), 2=after separate (display)
         bool hasRemoved = false;
 
         // Looks only at direct children, so fields inside hyperlinks or other wrappers are left
@@ -71,21 +72,24 @@ internal static class OpenXmlFieldUnlinker
         foreach (var element in paragraph.ChildElements.ToList())
         {
             var fieldChar = GetFieldCharType(element);
-            switch (state)
+            switch (states.Count == 0 ? 0 : states.Peek())
             {
-                case 0 when fieldChar == FieldCharValues.Begin:
+                case 0 or 1 or 2 when fieldChar == FieldCharValues.Begin:
                     element.Remove();
-                    state = 1;
+                    states.Push(1);
                     // The return value turns true only when a begin marker is found.
                     hasRemoved = true;
                     break;
                 case 1 when fieldChar == FieldCharValues.Separate:
                     element.Remove();
-                    state = 2;
+                    // The display of a field nested in another's instruction goes with that
+                    // instruction.
+                    states.Pop();
+                    states.Push(states.Contains(1) ? 1 : 2);
                     break;
                 case 1 when fieldChar == FieldCharValues.End:
                     element.Remove();
-                    state = 0;
+                    states.Pop();
                     break;
                 // Every run between begin and separate or end is removed, including runs without
                 // instrText.
@@ -94,7 +98,7 @@ internal static class OpenXmlFieldUnlinker
                     break;
                 case 2 when fieldChar == FieldCharValues.End:
                     element.Remove();
-                    state = 0;
+                    states.Pop();
                     break;
             }
         }

@@ -140,11 +140,12 @@ internal static class RendererTokens
     /// <summary>
     /// Token layout: <c>{TokStart}{p}_{oip}_{key}{TokMid}{scenario}{TokEnd}</c>.
     /// The match must stop at the FIRST <see cref="TokEnd"/> after the
-    /// start token, hence the lazy <c>(.*?)</c> body between separators.
+    /// start token, hence the lazy <c>(.*?)</c> body between separators, and
+    /// the key at the first <see cref="TokMid"/>, hence the lazy key.
     /// </summary>
     public static readonly Regex TokenPattern = new(
         Regex.Escape(RendererTokens.TokStart) +
-        @"(\d+)_(\d+)_([A-Za-z_][A-Za-z0-9_]*(?:__DOT__[A-Za-z_][A-Za-z0-9_]*)?)" +
+        @"(\d+)_(\d+)_([A-Za-z_][A-Za-z0-9_]*?(?:__DOT__[A-Za-z_][A-Za-z0-9_]*?)?)" +
         Regex.Escape(RendererTokens.TokMid) +
         "(.*?)" +
         Regex.Escape(RendererTokens.TokEnd),

@@ -311,12 +311,15 @@ public sealed class TemplatePackager : ITemplatePackager
                 progressed = true;
             }
             // A pass that creates nothing means every remaining folder points to a parent that is
-            // neither in the package nor already mapped, or sits in a cycle. Those are all placed
-            // under the target instead of looping forever, and the outer loop then ends because
-            // the list is cleared.
+            // neither in the package nor already mapped, or sits in a cycle. Those whose parent is
+            // not in the package (such as the chosen root of a folder export) are placed under the
+            // target, and the next pass places their subfolders under them; when none is left
+            // outside a cycle, the whole cycle goes under the target instead of looping forever.
             if (progressed) continue;
             // Phần còn lại không có cha trong gói hoặc bị treo — xếp về gốc để không mất dữ liệu.
-            foreach (var pkgFolder in orderedFolders)
+            var remainingIds = orderedFolders.Select(f => f.Id).ToHashSet();
+            var orphans = orderedFolders.Where(f => !remainingIds.Contains(f.ParentId!.Value)).ToList();
+            foreach (var pkgFolder in orphans.Count > 0 ? orphans : orderedFolders.ToList())
             {
                 var names = await GetSiblingNamesAsync(targetFolderId);
                 var folder = new TemplateFolder { UserId = userId, Name = MakeUniqueName(names, pkgFolder.Name), ParentId = targetFolderId };
@@ -325,8 +328,8 @@ public sealed class TemplatePackager : ITemplatePackager
                 await _unitOfWork.Folders.CreateAsync(folder, ct);
                 folderIdMap[pkgFolder.Id] = folder.Id;
                 warnings.Add($"Thư mục '{pkgFolder.Name}': thiếu thư mục cha trong gói — đã đưa ra ngoài cùng với tên '{folder.Name}'.");
+                orderedFolders.Remove(pkgFolder);
             }
-            orderedFolders.Clear();
         }
         // All folders are saved in one go before any template is created, because the templates
         // reference the new folder ids.

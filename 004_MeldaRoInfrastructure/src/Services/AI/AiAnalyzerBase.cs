@@ -174,9 +174,10 @@ Văn bản cần phân tích:
         }
         var cleaned = sb.ToString();
 
-        // Splits on runs of whitespace, '_' or '-', then drops every non-alphanumeric character
-        // from each word. Example: "ten_cong-ty" gives ["ten", "cong", "ty"].
-        var words = Regex.Split(cleaned, @"[\s_\-]+")
+        // Splits on runs of whitespace, '_' or '-' and before an upper-case letter that follows a
+        // lower-case letter or digit, then drops every non-alphanumeric character from each word.
+        // Example: "ten_cong-ty" and "tenCongTy" both give ["ten", "cong", "ty"] (cased as written).
+        var words = Regex.Split(cleaned, @"[\s_\-]+|(?<=[a-z0-9])(?=[A-Z])")
             .Select(w => Regex.Replace(w, @"[^a-zA-Z0-9]", ""))
             .Where(w => !string.IsNullOrEmpty(w))
             .ToList();
@@ -187,8 +188,8 @@ Văn bản cần phân tích:
 
         var result = new StringBuilder();
         // The first word is fully lowercased, and later words get an uppercase first letter with
-        // the rest lowercased. Example: "HO TEN" becomes "hoTen", but an already camelCase
-        // "tenCongTy" is one word and becomes "tencongty".
+        // the rest lowercased. Example: "HO TEN" becomes "hoTen", and an already camelCase
+        // "tenCongTy" stays "tenCongTy".
         result.Append(words[0].ToLowerInvariant());
         for (var i = 1; i < words.Count; i++)
         {

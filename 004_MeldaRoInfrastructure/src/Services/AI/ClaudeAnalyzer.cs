@@ -53,7 +53,7 @@ public class ClaudeAnalyzer : IAiAnalyzerService
         {
             // A 16-token reply keeps the probe cheap. Any exception, including HTTP errors and
             // parse failures, counts as a failed test and is not rethrown.
-            await SendAsync("Reply with OK", apiKey, "claude-haiku-4-5-20251001", maxTokens: 16, ct);
+            await SendAsync("Reply with OK", apiKey, modelId, maxTokens: 16, ct);
             return new AiTestResult(true, null);
         }
         catch (Exception ex)
@@ -272,7 +272,7 @@ Văn bản cần phân tích:
             sb.Append(c);
         }
 
-        var words = Regex.Split(sb.ToString(), @"[\s_\-]+")
+        var words = Regex.Split(sb.ToString(), @"[\s_\-]+|(?<=[a-z0-9])(?=[A-Z])")
             .Select(w => Regex.Replace(w, @"[^a-zA-Z0-9]", ""))
             .Where(w => !string.IsNullOrEmpty(w))
             .ToList();

@@ -242,7 +242,7 @@ Văn bản cần phân tích:
         // Diacritics were stripped above by decomposing to FormD and dropping non-spacing marks,
         // so "Họ và tên" becomes "Ho va ten" and then "hoVaTen". Letters with no decomposition,
         // such as "đ", are removed by the ASCII filter below instead of being mapped.
-        var words = Regex.Split(sb.ToString(), @"[\s_\-]+")
+        var words = Regex.Split(sb.ToString(), @"[\s_\-]+|(?<=[a-z0-9])(?=[A-Z])")
             .Select(w => Regex.Replace(w, @"[^a-zA-Z0-9]", ""))
             .Where(w => !string.IsNullOrEmpty(w))
             .ToList();

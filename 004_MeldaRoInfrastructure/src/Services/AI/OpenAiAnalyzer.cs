@@ -55,7 +55,7 @@ public class OpenAiAnalyzer : IAiAnalyzerService
         {
             // The probe uses a 16-token cap to keep the call small; any failure, whether HTTP,
             // JSON or cancellation, becomes a false result carrying the exception message.
-            await SendAsync("Reply with OK", apiKey, "gpt-4o-mini", 16, ct);
+            await SendAsync("Reply with OK", apiKey, modelId, 16, ct);
             return new AiTestResult(true, null);
         }
         catch (Exception ex)
@@ -269,7 +269,7 @@ public class OpenAiAnalyzer : IAiAnalyzerService
         foreach (var c in normalized)
             if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
                 sb.Append(c);
-        var words = System.Text.RegularExpressions.Regex.Split(sb.ToString(), @"[\s_\-]+")
+        var words = System.Text.RegularExpressions.Regex.Split(sb.ToString(), @"[\s_\-]+|(?<=[a-z0-9])(?=[A-Z])")
             .Select(w => System.Text.RegularExpressions.Regex.Replace(w, @"[^a-zA-Z0-9]", ""))
             .Where(w => !string.IsNullOrEmpty(w))
             .ToList();

@@ -77,10 +77,11 @@ public static class HeaderFooterPartDeduplicator
         if (!visitedUris.Add(part.Uri.ToString())) return string.Empty; // cycle guard
 
         var contentHash = Sha256Hex(ReadPartBytes(part));
-        // Entries pair relationship type with child fingerprint and are sorted, so relationship
-        // order and relationship ids do not affect the result.
+        // Entries pair relationship id and type with child fingerprint and are sorted, so
+        // relationship order does not affect the result, but which child an id the XML names
+        // points at does.
         var childStructure = part.Parts
-            .Select(p => p.OpenXmlPart.RelationshipType + ":" + ComputePartFingerprint(p.OpenXmlPart, visitedUris))
+            .Select(p => p.RelationshipId + "=" + p.OpenXmlPart.RelationshipType + ":" + ComputePartFingerprint(p.OpenXmlPart, visitedUris))
             .OrderBy(s => s, StringComparer.Ordinal);
         return contentHash + "|" + string.Join("|", childStructure);
     }
