@@ -163,6 +163,8 @@ public class AuthController : ControllerBase
         Infrastructure.Identity.Models.ExternalUserInfo info,
         CancellationToken cancellationToken)
     {
+        // Emails are stored lowercased, as Register and Login do, so the provider's is too.
+        var email = info.Email.ToLowerInvariant();
         // Find by provider + externalId
         var user = await _dbContext.Users
             .FirstOrDefaultAsync(u =>
@@ -174,7 +176,7 @@ public class AuthController : ControllerBase
         {
             // Try linking by email
             user = await _dbContext.Users
-                .FirstOrDefaultAsync(u => u.Email == info.Email, cancellationToken);
+                .FirstOrDefaultAsync(u => u.Email == email, cancellationToken);
 
             if (user is not null)
             {
@@ -192,7 +194,7 @@ public class AuthController : ControllerBase
         {
             user = new User
             {
-                Email = info.Email,
+                Email = email,
                 DisplayName = info.Name,
                 ExternalProvider = info.Provider,
                 ExternalProviderId = info.ProviderId
