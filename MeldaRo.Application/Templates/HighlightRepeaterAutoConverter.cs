@@ -4,9 +4,10 @@ using MeldaRo.Domain.Interfaces.Services;
 namespace MeldaRo.Application.Templates;
 
 /// <summary>
-/// Convert template `.docx` → `.dotx` 단계에서 사용자가 강조 (배경색) 으로 표시한 표
-/// 셀을 자동으로 반복 필드 (repeater) 로 인식하고 마커까지 자동 삽입합니다.
-/// 검출은 문서 파서가 맡고, 검출된 표마다 마커를 삽입한 뒤 반복 필드 컬럼 정의를 반환합니다.
+/// When a template `.docx` is converted to `.dotx`, recognises the table cells the user marked
+/// with a highlight (background colour) as repeater fields and inserts their markers.
+/// The document parser does the detection; after inserting the markers of each detected table,
+/// the repeater column definitions are returned.
 /// </summary>
 public static class HighlightRepeaterAutoConverter
 {
@@ -62,10 +63,10 @@ public static class HighlightRepeaterAutoConverter
             }
             catch
             {
-                // 단일 표 재작성 실패 — 다른 표는 진행. 이 표만 반복 필드로 인식 안 됨.
+                // One table failed to rewrite: the other tables go on; only this one is not a repeater.
                 if (File.Exists(tempPath))
                 {
-                    try { File.Delete(tempPath); } catch { /* swallow 잘못된 tmp */ }
+                    try { File.Delete(tempPath); } catch { /* swallow: a stale tmp file */ }
                 }
             }
         }

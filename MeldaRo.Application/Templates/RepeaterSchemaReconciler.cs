@@ -30,22 +30,22 @@ public static class RepeaterSchemaReconciler
         var result = new List<RepeaterColumn>(existing.Count + discoveredColumns.Count);
         // New columns sort after every existing one, removed ones included; sort orders 0, 1 and 4
         // give new columns 5, 6.
-        var maxSort = existing.Count > 0 ? existing.Values.Max(c => c.SortOrder) + 1 : 0;
+        var nextSortOrder = existing.Count > 0 ? existing.Values.Max(c => c.SortOrder) + 1 : 0;
 
         // Case-insensitive to match the existing-column lookup, so "Name" and "name" are the same
         // column.
         var discoveredSet = new HashSet<string>(discoveredColumns, StringComparer.OrdinalIgnoreCase);
 
-        foreach (var dk in discoveredColumns)
+        foreach (var discoveredKey in discoveredColumns)
         {
-            if (existing.TryGetValue(dk, out var col))
+            if (existing.TryGetValue(discoveredKey, out var col))
             {
                 // Keeps the stored key casing, label, type and sort order.
                 result.Add(col with { Removed = null });
             }
             else
             {
-                result.Add(new RepeaterColumn(dk, HumanizeKey(dk), "Text", false, maxSort++));
+                result.Add(new RepeaterColumn(discoveredKey, HumanizeKey(discoveredKey), "Text", false, nextSortOrder++));
             }
         }
 

@@ -24,7 +24,7 @@ public class CreateFolderHandler : IRequestHandler<CreateFolderCommand, Template
         var existingFolders = await _unitOfWork.Folders.GetByUserIdAsync(request.UserId, cancellationToken);
         // Counts all of the user's folders, not just siblings under ParentId. For example, 5
         // folders anywhere gives SortOrder 5.
-        var siblingCount = existingFolders.Count;
+        var folderCount = existingFolders.Count;
 
         // The parent must be one of this user's own folders. Another user's folder id fails as not
         // found.
@@ -36,7 +36,7 @@ public class CreateFolderHandler : IRequestHandler<CreateFolderCommand, Template
             UserId = request.UserId,
             Name = request.Name,
             ParentId = request.ParentId,
-            SortOrder = siblingCount
+            SortOrder = folderCount
         };
 
         await _unitOfWork.Folders.CreateAsync(folder, cancellationToken);

@@ -121,8 +121,8 @@ public class AnalyzeTemplateHandler : IRequestHandler<AnalyzeTemplateCommand, Jo
                 // Each parser gets its own stream opened at the start of the file.
                 await using (var stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
                     detected.AddRange(_docxParser.ParseColoredTextFields(stream));
-                await using (var stream2 = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
-                    detected.AddRange(_docxParser.ParseHighlightedFields(stream2));
+                await using (var highlightStream = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
+                    detected.AddRange(_docxParser.ParseHighlightedFields(highlightStream));
 
                 // Colored-text results come before highlighted ones, so on a shared key the
                 // colored label is kept.
@@ -262,10 +262,10 @@ public class AnalyzeTemplateHandler : IRequestHandler<AnalyzeTemplateCommand, Jo
             // With no integration, or a provider name that does not parse, Gemini is used.
             var provider = Enum.TryParse<AiProvider>(integration?.PreferredAiProvider, out var p) ? p : AiProvider.Gemini;
             var selectedModel = !string.IsNullOrWhiteSpace(integration?.PreferredAiModel)
-                ? integration.PreferredAiModel!
+                ? integration.PreferredAiModel
                 : AiModelCatalog.GetDefaultModel(provider);
 
-            // Every provider other than OpenAi and Claude uses the Gemini key.
+            // Every provider other than OpenAI and Claude uses the Gemini key.
             var encryptedKey = provider switch
             {
                 AiProvider.OpenAI => integration?.OpenAiApiKeyEnc,

@@ -9,7 +9,7 @@ namespace MeldaRo.Application.Features.Templates.Commands.ApplyFormatting;
 /// validation. Tri-state toggles and nullable colors follow the same conventions as
 /// <see cref="MeldaRo.Application.Templates.ApplyFormatRequest"/>.
 ///
-/// <para>Handler rules (mirrored backend-side so Phase B never has to re-implement them):</para>
+/// <para>Handler rules:</para>
 /// <list type="bullet">
 ///   <item>
 ///     <term>400 BadRequest — stale offsets.</term>
@@ -49,13 +49,13 @@ namespace MeldaRo.Application.Features.Templates.Commands.ApplyFormatting;
 /// <param name="FileId">The specific template file being formatted; must belong to <paramref name="TemplateId"/>.</param>
 /// <param name="ParagraphIndex">
 /// Zero-based paragraph index in the file's document-ordered paragraph projection (the same
-/// paragraph model the §3 runs API and the editor OOXML bridge share). The body-ordered
+/// paragraph model the runs API and the editor OOXML bridge share). The body-ordered
 /// projection is what the editor measures character offsets against.
 /// </param>
 /// <param name="CharOffset">
 /// Zero-based character offset within the paragraph's <b>plain text</b> — the concatenation of
 /// its runs in order, with control characters filtered per the paragraph-text invariant. This is
-/// the same offset model <c>InsertMarkerHandler</c> targets via <c>MarkerLocateService.PlaceAtOffset</c>.
+/// the same offset model <c>PromoteHighlightHandler</c> targets via <c>IMarkerRewriter.InsertMarker</c>.
 /// </param>
 /// <param name="Length">Number of characters to format. Must be &gt; 0 for this endpoint.</param>
 /// <param name="SelectedText">

@@ -96,7 +96,7 @@ public class ApplyFormattingHandler : IRequestHandler<ApplyFormattingCommand>
         // 4. Pre-state snapshot for the undo history. Captured AFTER authorisation and file
         //    resolution, but BEFORE any OOXML rewrite, so a rewrite failure still leaves the
         //    history coherent with what a client could observe.
-        //    Per DD#1 PushUndo is handler-local — MarkerUnwrapper owns no history policy.
+        //    PushUndo is handler-local — the marker rewriter owns no history policy.
         var preState = await _snapshots.CaptureAsync(template, cancellationToken);
         // Nothing in this method pops this entry again, so it stays on the undo stack even when
         // the rewrite below throws.
@@ -104,8 +104,8 @@ public class ApplyFormattingHandler : IRequestHandler<ApplyFormattingCommand>
 
         // 5. Atomically swap the file's bytes via a temporary sibling. File.Move(overwrite: true)
         //    is atomic on the same volume, so a concurrent reader either sees the pre-format
-        //    file or the post-format file — never partial bytes. The UpdateCommand snapshot
-        //    pattern in DD#6 restores the metadata half; this `.tmp` swap restores the bytes half.
+        //    file or the post-format file — never partial bytes. The undo snapshot of step 4
+        //    restores the metadata half; this `.tmp` swap restores the bytes half.
         var tempPath = $"{physicalPath}.{Guid.NewGuid():N}.tmp";
         // The temp name is the target path plus a fresh id and ".tmp", e.g. "form.docx" becomes
         // "form.docx.{id}.tmp", so two requests for one file never write to the same temp file.

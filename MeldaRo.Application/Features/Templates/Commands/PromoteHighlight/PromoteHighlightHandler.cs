@@ -176,11 +176,11 @@ public class PromoteHighlightHandler : IRequestHandler<PromoteHighlightCommand, 
                 {
                     TemplatePackageId = template.Id,
                     FieldKey = normalizedKey,
-                    DefaultLabel = string.IsNullOrWhiteSpace(request.Label) ? normalizedKey : request.Label!,
+                    DefaultLabel = string.IsNullOrWhiteSpace(request.Label) ? normalizedKey : request.Label,
                     FieldType = request.FieldType,
                     IsRequired = false,
                     SortOrder = template.TemplateFields.Count,
-                    GroupName = string.IsNullOrWhiteSpace(request.GroupName) ? null : request.GroupName!.Trim()
+                    GroupName = string.IsNullOrWhiteSpace(request.GroupName) ? null : request.GroupName.Trim()
                 };
 
                 await _unitOfWork.Templates.AddFieldAsync(field, cancellationToken);

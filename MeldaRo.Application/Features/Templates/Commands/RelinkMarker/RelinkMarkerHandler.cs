@@ -16,20 +16,20 @@ public class RelinkMarkerHandler : IRequestHandler<RelinkMarkerCommand, RelinkMa
 {
     private readonly IUnitOfWork _unitOfWork;
     private readonly IMarkerRewriter _markerRewriter;
-    private readonly IWebRootPathProvider _webRoot;
+    private readonly IWebRootPathProvider _webRootProvider;
     private readonly IPreviewHistoryStore _history;
     private readonly ITemplateSnapshotService _snapshots;
 
     public RelinkMarkerHandler(
         IUnitOfWork unitOfWork,
         IMarkerRewriter markerRewriter,
-        IWebRootPathProvider webRoot,
+        IWebRootPathProvider webRootProvider,
         IPreviewHistoryStore history,
         ITemplateSnapshotService snapshots)
     {
         _unitOfWork = unitOfWork;
         _markerRewriter = markerRewriter;
-        _webRoot = webRoot;
+        _webRootProvider = webRootProvider;
         _history = history;
         _snapshots = snapshots;
     }
@@ -76,7 +76,7 @@ public class RelinkMarkerHandler : IRequestHandler<RelinkMarkerCommand, RelinkMa
         // The undo entry is pushed even when no file ends up rewritten.
         _history.PushUndo(request.TemplateId, snapshot);
 
-        var webRoot = _webRoot.WebRootPath;
+        var webRoot = _webRootProvider.WebRootPath;
         // A null FileId means every active file that has a stored reference.
         var touchedFiles = template.TemplateFiles
             .Where(f => f.IsActive && !string.IsNullOrEmpty(f.ServerFileRef))

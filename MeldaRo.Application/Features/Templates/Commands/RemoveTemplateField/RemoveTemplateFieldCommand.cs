@@ -4,7 +4,7 @@ namespace MeldaRo.Application.Features.Templates.Commands.RemoveTemplateField;
 
 /// <summary>
 /// Deletes a single <see cref="Domain.Entities.TemplateField"/> and all of its
-/// dependents (<see cref="Domain.Entities.FileField"/> rows referencing it,
+/// dependents (<see cref="Domain.Entities.TemplateFileField"/> rows referencing it,
 /// <see cref="Domain.Entities.DocumentFieldValue"/> rows saved against it) inside
 /// one save. Does NOT touch sibling fields.
 ///
@@ -14,7 +14,7 @@ namespace MeldaRo.Application.Features.Templates.Commands.RemoveTemplateField;
 /// </para>
 /// <list type="bullet">
 ///   <item><description><c>RemoveMarkers=true</c> — before the DB delete, every
-///   <c>[$FieldKey]</c> occurrence is stripped from the package's active template
+///   <c>{FieldKey}</c> occurrence is stripped from the package's active template
 ///   files on disk via <c>IMarkerRewriter.RemoveMarker</c>, so the markers physically
 ///   disappear instead of lingering as paste points nobody consumes.</description></item>
 ///   <item><description><c>RemoveRepeaterTable=true</c> — passed on to

@@ -20,7 +20,7 @@ namespace MeldaRo.Application.Features.Templates.Commands.RemoveTemplateField;
 /// Optional cleanup behaviour (driven by <see cref="RemoveTemplateFieldCommand"/>):
 /// <list type="bullet">
 ///   <item><description><c>RemoveMarkers=true</c> — before the DB delete, walk the
-///   package's active files on disk and strip every <c>[$FieldKey]</c>
+///   package's active files on disk and strip every <c>{FieldKey}</c>
 ///   occurrence via <c>IMarkerRewriter.RemoveMarker</c>.</description></item>
 ///   <item><description><c>RemoveRepeaterTable=true</c> — passed on to the rewriter
 ///   so a repeater's enclosing table is dropped as well.</description></item>
@@ -31,16 +31,16 @@ public class RemoveTemplateFieldHandler : IRequestHandler<RemoveTemplateFieldCom
 {
     private readonly IUnitOfWork _unitOfWork;
     private readonly IMarkerRewriter _markerRewriter;
-    private readonly IWebRootPathProvider _webRoot;
+    private readonly IWebRootPathProvider _webRootProvider;
 
     public RemoveTemplateFieldHandler(
         IUnitOfWork unitOfWork,
         IMarkerRewriter markerRewriter,
-        IWebRootPathProvider webRoot)
+        IWebRootPathProvider webRootProvider)
     {
         _unitOfWork = unitOfWork;
         _markerRewriter = markerRewriter;
-        _webRoot = webRoot;
+        _webRootProvider = webRootProvider;
     }
 
     public async Task Handle(RemoveTemplateFieldCommand request, CancellationToken cancellationToken)
@@ -57,7 +57,7 @@ public class RemoveTemplateFieldHandler : IRequestHandler<RemoveTemplateFieldCom
         // ── 1. Marker cleanup BEFORE DB delete ────────────────────────────────
         if (request.RemoveMarkers && !string.IsNullOrWhiteSpace(field.FieldKey))
         {
-            var webRoot = _webRoot.WebRootPath;
+            var webRoot = _webRootProvider.WebRootPath;
 
             // Only active files with a stored reference are rewritten; inactive files keep their
             // markers.

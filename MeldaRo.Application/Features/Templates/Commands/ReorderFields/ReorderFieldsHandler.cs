@@ -17,7 +17,7 @@ public class ReorderFieldsHandler : IRequestHandler<ReorderFieldsCommand>
     {
         var package = await _unitOfWork.Templates.GetWithFilesAndFieldsAsync(request.TemplateId, cancellationToken);
 
-        // 404 equivalential — не выдаём чужими чертежами.
+        // Another user's template answers the same 404 as a missing one.
         if (package is null || package.UserId != request.UserId)
             throw new NotFoundException("TemplatePackage", request.TemplateId);
 

@@ -31,13 +31,13 @@ public class ReorderTemplateFilesHandler : IRequestHandler<ReorderTemplateFilesC
                 file.SortOrder = i;
         }
 
-        var n = request.FileIds.Count;
+        var nextSortOrder = request.FileIds.Count;
         // Unlisted files are placed after all listed positions, keeping their previous order and
         // using the name to break ties.
         foreach (var file in template.TemplateFiles.Where(f => !request.FileIds.Contains(f.Id))
                      .OrderBy(f => f.SortOrder).ThenBy(f => f.OriginalName))
         {
-            file.SortOrder = n++;
+            file.SortOrder = nextSortOrder++;
         }
 
         await _unitOfWork.SaveChangesAsync(cancellationToken);

@@ -126,7 +126,7 @@ public class UpsertFieldOverrideHandler : IRequestHandler<UpsertFieldOverrideCom
 
         // Unlike the field members below, every override value is passed as given, including
         // nulls.
-        var existing = new TemplateFieldOverride
+        var fieldOverride = new TemplateFieldOverride
         {
             TemplateFieldId = field.Id,
             CustomLabel = request.CustomLabel,
@@ -136,7 +136,7 @@ public class UpsertFieldOverrideHandler : IRequestHandler<UpsertFieldOverrideCom
             SortOrder = request.SortOrder
         };
 
-        await _unitOfWork.Templates.UpsertFieldOverrideAsync(existing, cancellationToken);
+        await _unitOfWork.Templates.UpsertFieldOverrideAsync(fieldOverride, cancellationToken);
 
         if (request.IsRepeatable.HasValue)
             field.IsRepeatable = request.IsRepeatable.Value;

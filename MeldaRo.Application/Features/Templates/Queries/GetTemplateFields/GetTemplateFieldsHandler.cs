@@ -31,7 +31,7 @@ public class GetTemplateFieldsHandler : IRequestHandler<GetTemplateFieldsQuery, 
         // Archived fields are dropped before sorting. OrderBy is stable, so fields with equal
         // SortOrder keep their loaded order.
         var fields = template.TemplateFields
-            .Where(f => !f.IsArchived)   // ← فیلد آرشیوشده در UI نمایش داده نمی‌شود
+            .Where(f => !f.IsArchived)
             .OrderBy(f => f.SortOrder)
             .ToList();
 

@@ -91,7 +91,7 @@ public class NormalizePreviewHandler
             ? integration.PreferredAiModel
             : AiModelCatalog.GetDefaultModel(provider);
 
-        // Any provider other than OpenAi and Claude reads the Gemini key.
+        // Any provider other than OpenAI and Claude reads the Gemini key.
         var encryptedKey = provider switch
         {
             AiProvider.OpenAI => integration?.OpenAiApiKeyEnc,
