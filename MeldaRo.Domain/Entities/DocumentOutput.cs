@@ -21,9 +21,9 @@ public class DocumentOutput : BaseEntity
     /// </summary>
     public TemplateFile? TemplateFile { get; set; }
 
-    /// <summary>Path to the server-side exported file (D-17).</summary>
+    /// <summary>Path to the server-side exported file.</summary>
     public string? OutputFileRef { get; set; }
 
-    /// <summary>Export version counter (D-18).</summary>
+    /// <summary>Export version counter.</summary>
     public int ExportVersion { get; set; }
 }

@@ -26,6 +26,6 @@ public class DocumentPackage : AuditableEntity
     /// </summary>
     public ICollection<DocumentOutput> Outputs { get; set; } = new List<DocumentOutput>();
 
-    /// <summary>FK to Job table; null until export job is queued (D-15). UUID string from PostgreSQL external job queue.</summary>
+    /// <summary>FK to Job table; null until export job is queued. UUID string from PostgreSQL external job queue.</summary>
     public string? ExportJobId { get; set; }
 }

@@ -52,7 +52,7 @@ public class TemplateField : BaseEntity
     /// </summary>
     public string? RepeaterColumnsJson { get; set; }
 
-    /// <summary>D-12: Soft archive flag. Archived fields preserved for exports but hidden from document filling.</summary>
+    /// <summary>Soft archive flag. Archived fields preserved for exports but hidden from document filling.</summary>
     public bool IsArchived { get; set; }
 
     /// <summary>

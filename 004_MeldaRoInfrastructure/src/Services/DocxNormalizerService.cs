@@ -20,17 +20,17 @@ public class DocxNormalizerService : IDocxNormalizerService
         _logger = logger;
     }
 
-    public Task<(byte[] bytes, List<(string Oldkey, string Newkey, bool Applied)> report)> CoalesceAndReplaceAsync(
+    public Task<(byte[] bytes, List<(string OldRaw, string NewKey, bool Applied)> report)> CoalesceAndReplaceAsync(
         Stream docxStream,
-        IReadOnlyList<(string Oldraw, string Newkey)> mappings)
+        IReadOnlyList<(string OldRaw, string NewKey)> mappings)
     {
         // Initialize tracking results
-        var results = mappings.Select(m => (Oldkey: m.Oldraw, m.Newkey, Applied: false)).ToList();
+        var results = mappings.Select(m => (m.OldRaw, m.NewKey, Applied: false)).ToList();
         
         // Longest phrases go first so a phrase that contains a shorter mapped phrase is replaced
         // whole before the shorter one can break it up. For "Full Name" and "Name", the first
         // becomes "{key}" before "Name" is tried.
-        var sortedMappings = mappings.OrderByDescending(m => m.Oldraw.Length).ToList();
+        var sortedMappings = mappings.OrderByDescending(m => m.OldRaw.Length).ToList();
 
         // Copy stream to modify
         using var memoryStream = new MemoryStream();
@@ -66,9 +66,9 @@ public class DocxNormalizerService : IDocxNormalizerService
                 // 2. Check if any mapping overlaps with this paragraph. A blank of underscores
                 // compares as empty text, which every paragraph contains, so it matches only as
                 // written.
-                var activeMappings = sortedMappings.Where(m => NormalizeForComparison(m.Oldraw) is { Length: > 0 } compared
+                var activeMappings = sortedMappings.Where(m => NormalizeForComparison(m.OldRaw) is { Length: > 0 } compared
                     ? NormalizeForComparison(normalizedFull).Contains(compared)
-                    : fullText.Contains(m.Oldraw, System.StringComparison.Ordinal)).ToList();
+                    : fullText.Contains(m.OldRaw, System.StringComparison.Ordinal)).ToList();
                 if (activeMappings.Count == 0)
                     continue;
 
@@ -85,8 +85,8 @@ public class DocxNormalizerService : IDocxNormalizerService
                         string modifiedText = textEl.Text!;
                         foreach (var mapping in activeMappings)
                         {
-                            var originalOriginal = mapping.Oldraw;
-                            var originalFieldKey = mapping.Newkey;
+                            var originalOriginal = mapping.OldRaw;
+                            var originalFieldKey = mapping.NewKey;
 
                             // An ordinal hit replaces every occurrence. A case-insensitive hit
                             // replaces only the first one.
@@ -118,7 +118,7 @@ public class DocxNormalizerService : IDocxNormalizerService
                                 // duplicate mapping pair is never marked past its first entry.
                                 if (results[i].Item1 == originalOriginal && results[i].Item2 == originalFieldKey)
                                 {
-                                    results[i] = (results[i].Oldkey, results[i].Newkey, true);
+                                    results[i] = (results[i].OldRaw, results[i].NewKey, true);
                                     break;
                                 }
                             }

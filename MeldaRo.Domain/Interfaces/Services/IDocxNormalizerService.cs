@@ -5,6 +5,6 @@ public interface IDocxNormalizerService
     /// <summary>
     /// Report lists each mapping with whether it was applied.
     /// </summary>
-    Task<(byte[] bytes, List<(string Oldkey, string Newkey, bool Applied)> report)>
-        CoalesceAndReplaceAsync(Stream docxStream, IReadOnlyList<(string Oldraw, string Newkey)> mappings);
+    Task<(byte[] bytes, List<(string OldRaw, string NewKey, bool Applied)> report)>
+        CoalesceAndReplaceAsync(Stream docxStream, IReadOnlyList<(string OldRaw, string NewKey)> mappings);
 }

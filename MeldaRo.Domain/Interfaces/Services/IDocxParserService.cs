@@ -1,27 +1,27 @@
-using MeldaRo.Domain.Enums;
-
 namespace MeldaRo.Domain.Interfaces.Services;
 
-/// <summary>
-/// A fully resolved marker that was embedded as a literal {{...}} token in the
-/// DOCX source. These are already in canonical form, so no AI normalization is needed.
-/// </summary>
-public record DocxMarker(
-    string FieldKey,
-    FieldType? DetectedType,
-    string? DefaultLabel = null,
-    bool IsRepeatable = false,
-    IReadOnlyList<string>? RepeaterColumns = null,
-    string? RawText = null);
-
-/// <summary>
-/// An ambiguous candidate detected in the DOCX that needs AI normalization.
-/// E.g. human text "Tên khách hàng / Họ tên đầy đủ" or a pattern like "..."
-/// </summary>
-public record DocxCandidate(
-    string FieldKey,
-    string RawText,
-    MarkerKind Kind,
-    int ParagraphIndex,
-    int StartOffset,
-    string SuggestedLabel);
+public interface IDocxParserService
+{
+    /// <summary>
+    /// Readers take a stream; the rewrite and rename methods below edit files in place by path.
+    /// </summary>
+    List<DocxMarker> ParseMarkers(Stream stream);
+    List<DocxMarker> ParseHighlightedFields(Stream stream);
+    /// <summary>
+    /// takenKeys holds keys already in use for detected repeater tables.
+    /// </summary>
+    IReadOnlyList<DetectedRepeaterTable> DetectRepeaterTables(Stream stream, ISet<string> takenKeys);
+    List<DocxMarker> ParseColoredTextFields(Stream stream);
+    string ExtractFullText(Stream docxStream);
+    void RewriteHighlightsToMarkers(string path);
+    void RenameMarkerKey(string path, string oldKey, string newKey);
+    List<DocxCandidate> ParseCandidates(Stream stream);
+    /// <summary>
+    /// Copies the source file aside and returns the backup path.
+    /// </summary>
+    string BackupOriginal(string sourcePath, Guid templateId, Guid fileId);
+    /// <summary>
+    /// Returns how many candidates were promoted.
+    /// </summary>
+    int PromoteCandidates(string path, IReadOnlyList<CandidatePromotion> promotions);
+}
