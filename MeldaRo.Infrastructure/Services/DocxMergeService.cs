@@ -363,12 +363,12 @@ public class DocxMergeService : IDocxMergeService
         // The fallback handles a marker split across runs. All text moves into the first Text
         // element, so the paragraph takes that run's formatting.
         var newText = DottedMarkerPattern.Replace(allText, m => ReplaceText(allText, m));
-        var firstRunText = runs.SelectMany(r => r.Descendants<Text>()).ToList();
-        if (firstRunText.Count > 0)
+        var textElements = runs.SelectMany(r => r.Descendants<Text>()).ToList();
+        if (textElements.Count > 0)
         {
-            firstRunText[0].Text = newText;
-            firstRunText[0].Space = SpaceProcessingModeValues.Preserve;
-            for (var i = 1; i < firstRunText.Count; i++) firstRunText[i].Text = string.Empty;
+            textElements[0].Text = newText;
+            textElements[0].Space = SpaceProcessingModeValues.Preserve;
+            for (var i = 1; i < textElements.Count; i++) textElements[i].Text = string.Empty;
         }
     }
 
@@ -575,8 +575,8 @@ public class DocxMergeService : IDocxMergeService
         // No marker had a value: the runs are left as they are, formatting included.
         if (newText == allText) return;
 
-        var firstRunText = runs.SelectMany(r => r.Descendants<Text>()).ToList();
-        if (firstRunText.Count > 0)
+        var textElements = runs.SelectMany(r => r.Descendants<Text>()).ToList();
+        if (textElements.Count > 0)
         {
             // Multi-line output goes into the first run with breaks, and the text in later runs is
             // cleared. This keeps each line in its own line of the same run rather than one Text
@@ -590,10 +590,10 @@ public class DocxMergeService : IDocxMergeService
             }
             else
             {
-                firstRunText[0].Text = newText;
-                firstRunText[0].Space = SpaceProcessingModeValues.Preserve;
-                for (var i = 1; i < firstRunText.Count; i++)
-                    firstRunText[i].Text = string.Empty;
+                textElements[0].Text = newText;
+                textElements[0].Space = SpaceProcessingModeValues.Preserve;
+                for (var i = 1; i < textElements.Count; i++)
+                    textElements[i].Text = string.Empty;
             }
         }
     }

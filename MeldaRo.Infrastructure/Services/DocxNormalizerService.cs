@@ -85,30 +85,30 @@ public class DocxNormalizerService : IDocxNormalizerService
                         string modifiedText = textEl.Text!;
                         foreach (var mapping in activeMappings)
                         {
-                            var originalOriginal = mapping.OldRaw;
-                            var originalFieldKey = mapping.NewKey;
+                            var originalText = mapping.OldRaw;
+                            var newKey = mapping.NewKey;
 
                             // An ordinal hit replaces every occurrence. A case-insensitive hit
                             // replaces only the first one.
-                            if (!modifiedText.Contains(originalOriginal, System.StringComparison.Ordinal))
+                            if (!modifiedText.Contains(originalText, System.StringComparison.Ordinal))
                             {
-                                int idx = modifiedText.IndexOf(originalOriginal, System.StringComparison.OrdinalIgnoreCase);
+                                int idx = modifiedText.IndexOf(originalText, System.StringComparison.OrdinalIgnoreCase);
                                 if (idx >= 0)
                                 {
-                                    modifiedText = modifiedText.Substring(0, idx) + "{" + originalFieldKey + "}" + modifiedText.Substring(idx + originalOriginal.Length);
+                                    modifiedText = modifiedText.Substring(0, idx) + "{" + newKey + "}" + modifiedText.Substring(idx + originalText.Length);
                                 }
                                 else
                                 {
                                     // The phrase matched loosely, for example with different
                                     // spacing or underscores, but not as written. It stays
                                     // unmarked unless another paragraph has it.
-                                    _logger.LogDebug("Mapping '{Original}' not found verbatim in merged text for paragraph", originalOriginal);
+                                    _logger.LogDebug("Mapping '{Original}' not found verbatim in merged text for paragraph", originalText);
                                     continue;
                                 }
                             }
                             else
                             {
-                                modifiedText = modifiedText.Replace(originalOriginal, "{" + originalFieldKey + "}");
+                                modifiedText = modifiedText.Replace(originalText, "{" + newKey + "}");
                             }
 
                             // Mark as found
@@ -116,7 +116,7 @@ public class DocxNormalizerService : IDocxNormalizerService
                             {
                                 // The first result with the same phrase and key is marked. A
                                 // duplicate mapping pair is never marked past its first entry.
-                                if (results[i].Item1 == originalOriginal && results[i].Item2 == originalFieldKey)
+                                if (results[i].OldRaw == originalText && results[i].NewKey == newKey)
                                 {
                                     results[i] = (results[i].OldRaw, results[i].NewKey, true);
                                     break;

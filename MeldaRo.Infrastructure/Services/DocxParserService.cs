@@ -762,10 +762,10 @@ public partial class DocxParserService : IDocxParserService
         var fallback = $"auto_p{paraIdx}_{startOffset}";
         if (!string.IsNullOrEmpty(suggestedLabel))
         {
-            var base_ = ToSnakeCase(suggestedLabel);
+            var labelKey = ToSnakeCase(suggestedLabel);
             // A label already used falls back to "auto_p3_12" and so on, not to a numbered suffix.
-            if (!string.IsNullOrEmpty(base_) && usedKeys.Add(base_))
-                return base_;
+            if (!string.IsNullOrEmpty(labelKey) && usedKeys.Add(labelKey))
+                return labelKey;
         }
         usedKeys.Add(fallback);
         return fallback;
@@ -855,7 +855,7 @@ public partial class DocxParserService : IDocxParserService
             string rawLabel = GetCellFlatText(headerCells[c]);
             // Word control characters such as form feed, vertical tab and the cell marker are
             // trimmed before normal whitespace.
-            string label = rawLabel.Trim('\u000C', '\r', '\n', '\u000B', '\u0007', '\u000B', '\u000C').Trim();
+            string label = rawLabel.Trim('\u000C', '\r', '\n', '\u000B', '\u0007').Trim();
             if (string.IsNullOrWhiteSpace(label)) label = $"Cột {c + 1}";
 
             string baseKey = ToSnakeCase(label);

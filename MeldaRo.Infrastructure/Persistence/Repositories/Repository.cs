@@ -54,7 +54,7 @@ public class Repository<T> : IRepository<T> where T : BaseEntity
 
     public Task DeleteAsync(T entity, CancellationToken cancellationToken = default)
     {
-        // Физическое удаление: применяется, когда вызывающий код вызывает SaveChangesAsync.
+        // Hard delete: takes effect when the caller calls SaveChangesAsync.
         _dbSet.Remove(entity);
         return Task.CompletedTask;
     }

@@ -101,12 +101,11 @@ public class GeminiAiAnalyzer : IAiAnalyzerService
     private static HttpRequestMessage BuildRequest(string endpoint, string apiKey, object body)
     {
         var json = JsonSerializer.Serialize(body);
-        var request = new HttpRequestMessage(HttpMethod.Post, endpoint)
+        return new HttpRequestMessage(HttpMethod.Post, endpoint)
         {
             Content = new StringContent(json, Encoding.UTF8, "application/json"),
             Headers = { { "x-goog-api-key", apiKey } }
         };
-        return request;
     }
 
     private List<AiFieldSuggestion> ParseFieldResponse(string raw)

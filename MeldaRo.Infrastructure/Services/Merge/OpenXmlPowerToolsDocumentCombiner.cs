@@ -16,7 +16,7 @@ public class OpenXmlPowerToolsDocumentCombiner : IDocumentCombiner
         for (int i = 0; i < parts.Count; i++)
             sources.Add(new Source(new WmlDocument($"part{i}.docx", parts[i]), true));
 
-        var built = (OpenXmlPowerToolsDocument)DocumentBuilder.BuildDocument(sources);
+        var built = DocumentBuilder.BuildDocument(sources);
         return DeduplicateHeaderFooterParts(built.DocumentByteArray);
     }
 
