@@ -59,21 +59,21 @@ public sealed class AsposeMarkerRewriter : IMarkerRewriter
         }
 
         // Worked example: with runs "Hello " (0..6) and "World" (6..11), offset 4 and length 4
-        // give select 8. The start run is 0 and the end run is 1, with firstStart 4 and lastEnd 2,
-        // so the paragraph becomes "Hell" + marker + "rld". select is exclusive, so the last
-        // selected character is at select - 1.
-        var select = charOffset + length;
-        if (select > cursor)
+        // give rangeEnd 8. The start run is 0 and the end run is 1, with firstStart 4 and lastEnd 2,
+        // so the paragraph becomes "Hell" + marker + "rld". rangeEnd is exclusive, so the last
+        // selected character is at rangeEnd - 1.
+        var rangeEnd = charOffset + length;
+        if (rangeEnd > cursor)
             throw new InvalidOperationException($"Selection (offset {charOffset}, length {length}) extends past paragraph length {cursor}.");
 
-        var startRun = AsposeRunHelper.FindRunIndex(starts, ends, charOffset);
-        var endRun = AsposeRunHelper.FindRunIndex(starts, ends, select - 1);
-        if (startRun < 0 || endRun < 0) throw new InvalidOperationException("Selection does not map to any run.");
+        var startRunIndex = AsposeRunHelper.FindRunIndex(starts, ends, charOffset);
+        var endRunIndex = AsposeRunHelper.FindRunIndex(starts, ends, rangeEnd - 1);
+        if (startRunIndex < 0 || endRunIndex < 0) throw new InvalidOperationException("Selection does not map to any run.");
 
-        var first = runs[startRun];
-        var last = runs[endRun];
-        var firstStart = charOffset - starts[startRun];
-        var lastEnd = select - starts[endRun];
+        var first = runs[startRunIndex];
+        var last = runs[endRunIndex];
+        var firstStart = charOffset - starts[startRunIndex];
+        var lastEnd = rangeEnd - starts[endRunIndex];
 
         var marker = "{" + fieldKey + "}";
         // The marker run is a deep clone of the first selected run, so it takes that run's
@@ -81,7 +81,7 @@ public sealed class AsposeMarkerRewriter : IMarkerRewriter
         var insertionRun = (Run)first.Clone(true);
         insertionRun.Text = marker;
 
-        if (startRun == endRun)
+        if (startRunIndex == endRunIndex)
         {
             // Selection fully inside one run — possibly with leading/trailing pieces left over.
             var parts = first.Text;
@@ -107,7 +107,7 @@ public sealed class AsposeMarkerRewriter : IMarkerRewriter
             // lastEnd is relative to the last run's start, so this keeps only the characters after
             // the selection. Runs strictly between first and last are wholly inside the selection.
             last.Text = last.Text[lastEnd..];
-            for (var i = startRun + 1; i <= endRun - 1; i++) runs[i].Remove();
+            for (var i = startRunIndex + 1; i <= endRunIndex - 1; i++) runs[i].Remove();
             paragraph.InsertAfter(insertionRun, first);
         }
 

@@ -5,20 +5,22 @@ using DocumentFormat.OpenXml.Wordprocessing;
 namespace MeldaRo.Infrastructure.Templates;
 
 /// <summary>
-/// 为每个显式具名字体的 run 补写 <c>rFonts</c> 的 ASCII/hAnsi/EastAsia/Cs 四个插槽。
+/// Fills in the four <c>rFonts</c> slots (ASCII/hAnsi/EastAsia/Cs) of every run whose font is
+/// named explicitly.
 ///
-/// <para>FontAnalysis 的 <c>ReadRunRfonts</c> 和 <c>CollectExplicitRunFonts</c> 只认每个 run
-/// 上 <c>rPr/rFonts</c> 的<b>直接属性</b>——规格 §7 说的是"创建时实际用到的 OOXML 属性"，不是
-/// stylesheet 里"解析后的值"。而 <c>WordprocessingDocument.Create</c> 建的空白文档用的是
-/// <c>Calibri</c>/<c>SimSun</c> 那套 Office 默认，stylesheet 里指定的 <c>宋体</c>/<c>FangSong_GB2312</c>
-/// 不会被展开到每个 run 上。后果：非默认字体的段落 signature 全都是"宋体"，
-/// <c>SignatureMode.Structural</c> 下这些段落不被 reclassify，留在 Body，
-/// merge 期间 FontAnalysis 报 P1 blocking，用户拿到 HTTP 500。
+/// <para>A font analysis that reads each run's <c>rPr/rFonts</c> sees only its <b>direct
+/// properties</b>, the OOXML attributes actually written, not the values the stylesheet resolves
+/// to. A blank document made by <c>WordprocessingDocument.Create</c> uses the Office defaults
+/// (<c>Calibri</c>/<c>SimSun</c>), and fonts the stylesheet names, such as <c>宋体</c> or
+/// <c>FangSong_GB2312</c>, are not spread onto each run, so every paragraph in a non-default
+/// font reads as "宋体".
 ///
-/// <para>这个类在写盘前把解析后的字体展开到每个 run 上，让 <c>ReadRunRfonts</c> 拿到的是直接值。
-/// 解析顺序：run 直接属性上的主题引用 → 角色样式链 → stylesheet docDefaults
-/// （字面值或其主题引用）。
-/// 角色作用域：正文 run 解析正文链，页眉/页脚 run 解析页眉脚链，与 <c>OpenXmlDocxEnumerator.Stories</c> 一致。
+/// <para>This class spreads the resolved fonts onto each run before the document is written, so
+/// a reader of the runs gets direct values. Resolution order: a theme reference on the run's
+/// direct properties → the role's style chain → the stylesheet's docDefaults (a literal value or
+/// its theme reference).
+/// Role scope: body runs resolve the body chain, header and footer runs the header/footer chain,
+/// as in <c>OpenXmlDocxEnumerator.Stories</c>.
 /// </summary>
 internal static class ClippitFontResolver
 {
@@ -40,7 +42,7 @@ internal static class ClippitFontResolver
             ?.Elements<RunPropertiesDefault>().FirstOrDefault()
             ?.Elements<RunPropertiesBaseStyle>().FirstOrDefault()
             ?.Elements<RunFonts>().FirstOrDefault();
-        // 段落未指定样式时，回退到带 default="1" 的段落样式
+        // A paragraph with no style of its own falls back to the paragraph style marked default="1".
         var defaultParagraphStyleId = styles?.Elements<Style>()
             .FirstOrDefault(s => s.Type?.Value == StyleValues.Paragraph && (s.Default?.Value ?? false))
             ?.StyleId?.Value;
@@ -79,7 +81,7 @@ internal static class ClippitFontResolver
         foreach (var slot in AllSlots)
         {
             if (GetLiteral(direct, slot) is not null)
-                continue; // 已有具体字体名，分析器能直接读
+                continue; // a font name is already there for the analysis to read
             var value = ResolveEffectiveFont(
                 slot, direct, charStyleId, paragraphStyleId, styleIndex, docDefaultRunFonts, themeFonts);
             if (value is not null)
@@ -88,14 +90,12 @@ internal static class ClippitFontResolver
 
         // A run that resolves no slot is left untouched, including not gaining an empty rPr.
         if (resolved is null)
-            return; // 这个 run 解析不出来——落默认分支，和之前行为一致
+            return; // nothing resolves for this run: it keeps the default, as before
 
         run.RunProperties ??= new RunProperties();
         var rfonts = run.RunProperties.RunFonts;
         if (rfonts is null)
         {
-            // OOXML CT_RPr 元素顺序：rStyle → rFonts → b → i → …
-            // 有 rStyle 就插在它后面，否则作为第一个子元素
             rfonts = new RunFonts();
             // The new rFonts goes directly after rStyle, or first in rPr, to keep the schema order
             // rStyle → rFonts → b → i.
@@ -112,7 +112,8 @@ internal static class ClippitFontResolver
     }
 
     /// <summary>
-    /// 按优先级解析 run 的有效字体值。run 直接属性上的主题引用（<c>rFontsTheme</c>）也会被展开。
+    /// Resolves the run's effective font by priority. A theme reference in the run's direct properties
+    /// (<c>rFontsTheme</c>) is expanded too.
     /// </summary>
     private static string? ResolveEffectiveFont(
         FontSlot slot,
@@ -123,11 +124,11 @@ internal static class ClippitFontResolver
         RunFonts? docDefaultRunFonts,
         ThemeFontMap themeFonts)
     {
-        // 1. run 直接属性上的主题引用
+        // 1. A theme reference in the run's direct properties
         if (TryDerefTheme(directRunFonts, slot, themeFonts, out var directTheme))
             return directTheme;
 
-        // 2. 角色样式链：字符样式优先于段落样式（ECMA-376 §17.3.1.27）
+        // 2. The role's style chain: the character style before the paragraph style (ECMA-376 §17.3.1.27)
         if (charStyleId is not null)
         {
             var hit = ResolveFromStyleChain(
@@ -143,7 +144,7 @@ internal static class ClippitFontResolver
                 return hit;
         }
 
-        // 3. 文档级默认字体（docDefaults/rPrDefault/rFonts）
+        // 3. The document's default font (docDefaults/rPrDefault/rFonts)
         var fromDefaults = GetLiteral(docDefaultRunFonts, slot);
         if (fromDefaults is not null)
             return fromDefaults;
@@ -155,9 +156,10 @@ internal static class ClippitFontResolver
     }
 
     /// <summary>
-    /// 沿 <c>basedOn</c> 链从最具体的样式往上找；遇到循环或缺失就停。
-    /// 同一链上的主题引用按<b>传入的 slot</b> 解引用（链上的类型和直接属性可能不同，比如 TOC 是
-    /// 西文 Times New Roman + 东亚 等线，样式链上那些插槽不互相污染）。
+    /// Walks the <c>basedOn</c> chain up from the most specific style; stops at a cycle or a missing
+    /// style. Theme references on the chain are resolved for the <b>slot passed in</b> (the chain's
+    /// slots may differ from each other and from the direct properties, e.g. a TOC style with
+    /// Western Times New Roman and East Asian DengXian, so one slot never leaks into another).
     /// </summary>
     private static string? ResolveFromStyleChain(
         string startStyleId,
@@ -230,7 +232,7 @@ internal static class ClippitFontResolver
         }
     }
 
-    /// <summary>读取 <c>asciiTheme</c>/<c>eastAsiaTheme</c> 等主题引用并解引用到主题字体。</summary>
+    /// <summary>Reads a theme reference such as <c>asciiTheme</c>/<c>eastAsiaTheme</c> and resolves it to the theme font.</summary>
     private static bool TryDerefTheme(RunFonts? rf, FontSlot slot, ThemeFontMap themeFonts, out string? value)
     {
         value = null;
@@ -250,7 +252,7 @@ internal static class ClippitFontResolver
 
     private static ThemeFontMap BuildThemeFontMap(DocumentFormat.OpenXml.Drawing.Theme? theme)
     {
-        // 空模板（WordprocessingDocument.Create 建的）没有主题，此时各字段为 null
+        // A blank template (made by WordprocessingDocument.Create) has no theme; every field is then null.
         var scheme = theme?.ThemeElements?.FontScheme;
         var major = scheme?.MajorFont;
         var minor = scheme?.MinorFont;

@@ -148,7 +148,7 @@ public sealed class ClippitTemplatePreviewRenderer : ITemplatePreviewRenderer
 
         var leadingHtml = new StringBuilder();
         var trailingHtml = new StringBuilder();
-        var prefixedCssForDebug = new StringBuilder();
+        var stitchedCss = new StringBuilder();
 
         // Each active header/footer story is converted as its own synthetic document
         // with a disjoint CSS class prefix, so shared default classes (e.g. .Normal)
@@ -173,7 +173,7 @@ public sealed class ClippitTemplatePreviewRenderer : ITemplatePreviewRenderer
             var synthetic = BuildSyntheticStoryDocx(doc, story);
             var (storyCss, storyBody) = ConvertStoryToHtml(synthetic, storyPrefix);
 
-            prefixedCssForDebug.Append(storyCss);
+            stitchedCss.Append(storyCss);
 
             if (story.Kind is DocxStoryKind.HeaderPrimary or DocxStoryKind.HeaderFirst or DocxStoryKind.HeaderEven)
                 leadingHtml.Append(storyBody);
@@ -184,13 +184,13 @@ public sealed class ClippitTemplatePreviewRenderer : ITemplatePreviewRenderer
         // The whole tokenized package is converted, and only its body story is rendered. Header
         // and footer HTML comes from the synthetic documents built above.
         var (bodyCss, body) = ConvertStoryToHtml(tokenizedBytes, BodyCssPrefix);
-        prefixedCssForDebug.Append(bodyCss);
+        stitchedCss.Append(bodyCss);
 
         // Headers before the body, footers after it.
         var injected = WrapInPageContainer(
             leadingHtml + body + trailingHtml, doc);
         // The stitched CSS covers all stories; their disjoint prefixes keep the rules apart.
-        return "<html><head><meta charset=\"UTF-8\" /><style>" + prefixedCssForDebug + "</style></head><body>" +
+        return "<html><head><meta charset=\"UTF-8\" /><style>" + stitchedCss + "</style></head><body>" +
                injected +
                "</body></html>";
     }
@@ -603,24 +603,24 @@ public sealed class ClippitTemplatePreviewRenderer : ITemplatePreviewRenderer
 
         // The id counts earlier occurrences of the same field key in this paragraph.
         var idSeenByKey = new Dictionary<string, int>(StringComparer.Ordinal);
-        var matchStyleKeys = new List<(Match Match, string StyleKey, int Id)>(matches.Count);
+        var matchKeys = new List<(Match Match, string FieldKey, int Id)>(matches.Count);
         foreach (Match m in matches)
         {
-            var literal = m.Groups[2].Value;
-            var extension = m.Groups[3].Value;
-            var styleKey = extension.Length > 0 ? literal + "__DOT__" + extension : literal;
+            var rootKey = m.Groups[2].Value;
+            var subKey = m.Groups[3].Value;
+            var fieldKey = subKey.Length > 0 ? rootKey + "__DOT__" + subKey : rootKey;
             // The id is the number of earlier matches with the same key in this paragraph. For
             // example, two {{name}} markers get ids 0 and 1, while a {{date}} between them gets 0.
-            var id = idSeenByKey.TryGetValue(styleKey, out var existing) ? existing : 0;
-            idSeenByKey[styleKey] = id + 1;
-            matchStyleKeys.Add((m, styleKey, id));
+            var id = idSeenByKey.TryGetValue(fieldKey, out var existing) ? existing : 0;
+            idSeenByKey[fieldKey] = id + 1;
+            matchKeys.Add((m, fieldKey, id));
         }
 
         // Process matches from last to first so splitting a later match's runs
         // cannot shift an earlier match's offsets.
-        for (var mIdx = matchStyleKeys.Count - 1; mIdx >= 0; mIdx--)
+        for (var mIdx = matchKeys.Count - 1; mIdx >= 0; mIdx--)
         {
-            var (match, styleKey, id) = matchStyleKeys[mIdx];
+            var (match, fieldKey, id) = matchKeys[mIdx];
             var startRunIdx = RunOffsetHelper.FindRunIndex(runStarts, runEnds, match.Index);
             var endRunIdx = RunOffsetHelper.FindRunIndex(runStarts, runEnds, match.Index + match.Length - 1);
             if (startRunIdx < 0 || endRunIdx < 0)
@@ -645,7 +645,7 @@ public sealed class ClippitTemplatePreviewRenderer : ITemplatePreviewRenderer
                 ReplaceRunContent(firstRun, beforeChildren);
 
                 var open = NewTokenRun(firstRun,
-                    $"__SFMS_{pIdx}_{id}_{styleKey}_MID_",
+                    $"__SFMS_{pIdx}_{id}_{fieldKey}_MID_",
                     forceInvisible: true);
                 var mid = NewTokenRun(firstRun, match.Value, forceInvisible: false);
                 var close = NewTokenRun(firstRun, "__SFME__", forceInvisible: true);
@@ -682,7 +682,7 @@ public sealed class ClippitTemplatePreviewRenderer : ITemplatePreviewRenderer
                 // The token runs copy formatting from the first run, so the label keeps the style
                 // of the marker's start.
                 var midOpen = NewTokenRun(firstRun,
-                    $"__SFMS_{pIdx}_{id}_{styleKey}_MID_",
+                    $"__SFMS_{pIdx}_{id}_{fieldKey}_MID_",
                     forceInvisible: true);
                 var midLabel = NewTokenRun(firstRun, match.Value, forceInvisible: false);
                 var midClose = NewTokenRun(firstRun, "__SFME__", forceInvisible: true);
@@ -751,12 +751,12 @@ public sealed class ClippitTemplatePreviewRenderer : ITemplatePreviewRenderer
             var originStart = runStarts[start];
             var length = runEnds[endExclusive - 1] - originStart;
             // Ranges shorter than two characters, or blank after trimming, get no tokens.
-            if (length < 2) continue;
+            if (length < RendererTokens.MinHighlightChars) continue;
 
             var sb = new StringBuilder();
             for (var i = start; i < endExclusive; i++)
                 sb.Append(GetRunText(body[i]));
-            if (sb.ToString().Trim().Length < 2) continue;
+            if (sb.ToString().Trim().Length < RendererTokens.MinHighlightChars) continue;
 
             var open = NewTokenRun(startRun,
                 $"__SFHLS_{pIdx}_{originStart}_{length}_MID_",

@@ -49,26 +49,26 @@ internal static partial class OpenXmlDocxEnumerator
         var bodyChildren = body.ChildElements.ToList();
 
         // Section mid-document: paragraph có SectionProperties (sectPr trong pPr) hoặc body có sectPr cuối cùng.
-        var sectors = new List<(SectionProperties Properties, int Index)>();
+        var sections = new List<(SectionProperties Properties, int Index)>();
         for (var i = 0; i < bodyChildren.Count; i++)
         {
             // A mid-document sectPr sits inside a paragraph's pPr and closes a section, so that
             // paragraph belongs to the slice it ends.
             if (bodyChildren[i] is Paragraph p && p.ParagraphProperties?.SectionProperties is { } mid)
-                sectors.Add((mid, i));
+                sections.Add((mid, i));
             else if (bodyChildren[i] is SectionProperties tail)
-                sectors.Add((tail, i));
+                sections.Add((tail, i));
         }
 
         var stories = new List<DocxStory>();
-        if (sectors.Count == 0)
+        if (sections.Count == 0)
         {
             stories.Add(new DocxStory(DocxStoryKind.Body, null, bodyChildren, null));
             return stories;
         }
 
         var sliceStart = 0;
-        foreach (var (sectPr, sectEnd) in sectors)
+        foreach (var (sectPr, sectEnd) in sections)
         {
             foreach (var child in sectPr.ChildElements)
             {

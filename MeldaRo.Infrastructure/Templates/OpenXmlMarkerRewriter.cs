@@ -132,8 +132,8 @@ public sealed class OpenXmlMarkerRewriter : IMarkerRewriter
         }
         else
         {
-            var tailSegments = OpenXmlRunEditor.SplitRunChildrenAt(firstRun, localStart);
-            OpenXmlRunEditor.ReplaceRunContent(firstRun, tailSegments[0]);
+            var firstSegments = OpenXmlRunEditor.SplitRunChildrenAt(firstRun, localStart);
+            OpenXmlRunEditor.ReplaceRunContent(firstRun, firstSegments[0]);
 
             var lastSegments = OpenXmlRunEditor.SplitRunChildrenAt(lastRun, localEndInLast);
             OpenXmlRunEditor.ReplaceRunContent(lastRun, lastSegments[1]);
@@ -173,13 +173,13 @@ public sealed class OpenXmlMarkerRewriter : IMarkerRewriter
             return;
         }
 
-        var pdfText = NormWs(string.Concat(runs.Select(OpenXmlRunEditor.GetRunText)));
+        var paragraphText = NormWs(string.Concat(runs.Select(OpenXmlRunEditor.GetRunText)));
         var needle = NormWs(selectedText);
 
         int resolved;
         if (charOffset >= 0 &&
-            charOffset + needle.Length <= pdfText.Length &&
-            string.Equals(pdfText.Substring(charOffset, needle.Length), needle, StringComparison.Ordinal))
+            charOffset + needle.Length <= paragraphText.Length &&
+            string.Equals(paragraphText.Substring(charOffset, needle.Length), needle, StringComparison.Ordinal))
         {
             resolved = charOffset;
         }
@@ -187,11 +187,11 @@ public sealed class OpenXmlMarkerRewriter : IMarkerRewriter
         {
             // Otherwise the next occurrence at or after the offset wins, then the first one in the
             // paragraph. For example, with "ab ab ab", offset 1 and "ab", the result is offset 3.
-            var searchFrom = (charOffset >= 0 && charOffset <= pdfText.Length)
-                ? pdfText.IndexOf(needle, charOffset, StringComparison.Ordinal)
+            var nextOccurrence = (charOffset >= 0 && charOffset <= paragraphText.Length)
+                ? paragraphText.IndexOf(needle, charOffset, StringComparison.Ordinal)
                 : -1;
-            var firstOccurrence = pdfText.IndexOf(needle, StringComparison.Ordinal);
-            resolved = searchFrom >= 0 ? searchFrom : firstOccurrence;
+            var firstOccurrence = paragraphText.IndexOf(needle, StringComparison.Ordinal);
+            resolved = nextOccurrence >= 0 ? nextOccurrence : firstOccurrence;
         }
         // If the text is not found at all, the caller's offset and length stay as given and are
         // range-checked later.

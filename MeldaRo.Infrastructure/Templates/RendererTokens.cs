@@ -22,10 +22,10 @@ internal static class RendererTokens
         // contain the finished marker spans.
         html = TokenPattern.Replace(html, match =>
         {
-            var pageIndex = match.Groups[1].Value;
+            var paragraphIndex = match.Groups[1].Value;
             var occurrenceIndex = match.Groups[2].Value;
             var tokenText = match.Groups[3].Value;
-            var scenarioMapping = match.Groups[4].Value;
+            var labelHtml = match.Groups[4].Value;
 
             // Dot-notation keys join the root key and the rest of the path
             // with DotSentinel. Emit the dotted key and the root key as data
@@ -41,27 +41,27 @@ internal static class RendererTokens
                 // attribute values.
                 var encodedDotted = WebUtility.HtmlEncode(rootKey + "." + restKey);
                 var encodedRoot = WebUtility.HtmlEncode(rootKey);
-                // Page and occurrence values are digit-only by the pattern and need no encoding;
-                // scenarioMapping is inserted as raw HTML.
-                return $"<span class=\"sf-marker\" data-p=\"{pageIndex}\" data-oip=\"{occurrenceIndex}\" " +
-                    $"data-key=\"{encodedDotted}\" data-root=\"{encodedRoot}\">{scenarioMapping}</span>";
+                // Paragraph and occurrence values are digit-only by the pattern and need no encoding;
+                // labelHtml is inserted as raw HTML.
+                return $"<span class=\"sf-marker\" data-p=\"{paragraphIndex}\" data-oip=\"{occurrenceIndex}\" " +
+                    $"data-key=\"{encodedDotted}\" data-root=\"{encodedRoot}\">{labelHtml}</span>";
             }
 
             // WebUtility.HtmlEncode escapes &, <, >, ", ' so the round-trip
             // through getAttribute returns the identical original key.
-            return $"<span class=\"sf-marker\" data-p=\"{pageIndex}\" data-oip=\"{occurrenceIndex}\" " +
-                $"data-key=\"{WebUtility.HtmlEncode(tokenText)}\">{scenarioMapping}</span>";
+            return $"<span class=\"sf-marker\" data-p=\"{paragraphIndex}\" data-oip=\"{occurrenceIndex}\" " +
+                $"data-key=\"{WebUtility.HtmlEncode(tokenText)}\">{labelHtml}</span>";
         });
 
         html = HighlightTokenPattern.Replace(html, match =>
         {
-            var pageIndex = match.Groups[1].Value;
+            var paragraphIndex = match.Groups[1].Value;
             var start = match.Groups[2].Value;
             var length = match.Groups[3].Value;
             var innerHtml = match.Groups[4].Value;
             // All three data values are digit-only by the pattern; innerHtml is passed through
             // as-is.
-            return $"<span class=\"sf-highlight\" data-hl-p=\"{pageIndex}\" data-hl-s=\"{start}\" " +
+            return $"<span class=\"sf-highlight\" data-hl-p=\"{paragraphIndex}\" data-hl-s=\"{start}\" " +
                 $"data-hl-l=\"{length}\">{innerHtml}</span>";
         });
 
@@ -138,7 +138,7 @@ internal static class RendererTokens
     }
 
     /// <summary>
-    /// Token layout: <c>{TokStart}{p}_{oip}_{key}{TokMid}{scenario}{TokEnd}</c>.
+    /// Token layout: <c>{TokStart}{p}_{oip}_{key}{TokMid}{labelHtml}{TokEnd}</c>.
     /// The match must stop at the FIRST <see cref="TokEnd"/> after the
     /// start token, hence the lazy <c>(.*?)</c> body between separators, and
     /// the key at the first <see cref="TokMid"/>, hence the lazy key.
@@ -155,7 +155,7 @@ internal static class RendererTokens
     /// Highlight-region token layout: <c>{TokHlStart}{p}_{start}_{len}{TokMid}{html}{TokHlEnd}</c>.
     /// The lazy body keeps the match anchored at the first
     /// <see cref="TokHlEnd"/> terminator after the <see cref="TokMid"/>
-    /// separator. Runs after the scenario-token pass so the emitted span's
+    /// separator. Runs after the marker-token pass so the emitted span's
     /// inner HTML is already fully resolved (including nested marker spans).
     /// </summary>
     public static readonly Regex HighlightTokenPattern = new(

@@ -37,7 +37,7 @@ public sealed class TemplatePackager : ITemplatePackager
         _webRoot = webRoot;
     }
 
-    // ===================== Phần 1: Xuất (Package) =====================
+    // ===================== Xuất (Package) =====================
 
     /// <summary>Gói một mẫu: tên, mô tả, trạng thái, các trường và file Word mẫu.</summary>
     public async Task<PackagedExport> ExportTemplateAsync(Guid templateId, Guid userId, CancellationToken ct = default)
@@ -137,7 +137,7 @@ public sealed class TemplatePackager : ITemplatePackager
         return new PackagedExport(ms, filename);
     }
 
-    // ===================== Phần 2: Nhập (Import) =====================
+    // ===================== Nhập (Import) =====================
 
     /// <summary>Đọc gói để preview xung đột — chỉ kiểm tra, không ghi DB.</summary>
     public async Task<ImportPreviewResult> PreviewImportAsync(
@@ -344,8 +344,8 @@ public sealed class TemplatePackager : ITemplatePackager
         {
             // A template whose folder is absent from the package (for example, a single-template
             // export with no folder) falls back to the import target.
-            var targetForTpl = pkgTpl.FolderId is not null && folderIdMap.TryGetValue(pkgTpl.FolderId.Value, out var fMap)
-                ? (Guid?)fMap
+            var targetForTpl = pkgTpl.FolderId is not null && folderIdMap.TryGetValue(pkgTpl.FolderId.Value, out var mappedFolderId)
+                ? mappedFolderId
                 : targetFolderId;
             // The name check queries the database each time. This works because every template is
             // saved right after it is added, so the next template in the same folder sees the name
@@ -483,10 +483,10 @@ public sealed class TemplatePackager : ITemplatePackager
         var all = await _db.TemplateFolders.AsNoTracking().Where(f => f.UserId == userId).ToListAsync(ct);
         var chain = new List<TemplateFolder>();
         var cur = all.FirstOrDefault(f => f.Id == leafId);
-        var safety = new HashSet<Guid>();
+        var visited = new HashSet<Guid>();
         // The visited set stops a cycle in ParentId from looping forever. The chain runs leaf
         // first, with the top-level folder last.
-        while (cur is not null && safety.Add(cur.Id))
+        while (cur is not null && visited.Add(cur.Id))
         {
             chain.Add(cur);
             cur = cur.ParentId is null ? null : all.FirstOrDefault(f => f.Id == cur.ParentId.Value);
